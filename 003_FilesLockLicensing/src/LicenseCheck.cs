@@ -4,5 +4,20 @@ namespace FilesLock.Licensing;
 public sealed record LicenseCheck(
     LicenseState State,
     License? License,
-    string Reason,
-    string? Detail);
+    string? Reason = null,
+    string? Detail = null);
+
+/// <summary>How this machine is licensed.</summary>
+public enum LicenseState
+{
+    /// <summary>No licence is installed: the free plan.</summary>
+    None,
+    Active,
+    Expired,
+    WrongMachine,
+    /// <summary>The clock stands more than a day behind the furthest time seen.</summary>
+    ClockTampered,
+    Invalid,
+    /// <summary>The licence uses a version or critical key this build does not know.</summary>
+    NewerVersionRequired,
+}

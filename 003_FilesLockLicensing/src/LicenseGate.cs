@@ -82,3 +82,12 @@ public sealed class LicenseGate
     /// <summary>Is this capability enabled under the current entitlements? Shorthand for Current.Allows.</summary>
     public bool Has(string feature) => _entitlements().Allows(feature);
 }
+
+/// <summary>The gate's answer: allowed, or refused with a reason key and the limit behind it.</summary>
+public sealed record GateDecision(bool Allowed, string? ReasonKey, object? Detail)
+{
+    public static readonly GateDecision Yes = new(true, null, null);
+
+    /// <summary>A refusal; <paramref name="detail"/> is the limit (int or long) or the missing feature.</summary>
+    public static GateDecision No(string reason, object detail) => new(false, reason, detail);
+}

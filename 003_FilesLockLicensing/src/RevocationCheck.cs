@@ -58,7 +58,7 @@ public static class RevocationCheck
         // No field is read until the signature verifies as a "status" document for this product.
         var v = LicenseVerifier.Verify(
             wire, "status", machineClock,
-            publicKeys, product: "fileslock", strict: false);
+            publicKeys, audience: "fileslock", conformance: false);
         if (!v.Ok)
             return RevocationOutcome.Unknown;
 
@@ -104,16 +104,16 @@ public sealed record StatusAnswer(
     string Nonce)
 {
     /// <summary>
-    /// Revoked is true only for the exact string "1"; any other value reads as not revoked. The
+    /// Revoked is true only for the signed status "revoked"; "active" reads as not revoked. The
     /// server time is parsed with the invariant culture so the result does not depend on the
     /// machine's locale.
     /// </summary>
     public static StatusAnswer FromFields(IReadOnlyDictionary<string, string> f) => new(
         LicenseId: f["licenseId"],
-        ConfirmedState: f["confirmedState"],
+        ConfirmedState: f["status"],
         ServerTimeUtc: DateTimeOffset.Parse(
             f["serverTimeUtc"], System.Globalization.CultureInfo.InvariantCulture),
-        Revoked: f["revoked"] == "1",
+        Revoked: f["status"] == "revoked",
         EffectiveFromDate: f.TryGetValue("effectiveFromDate", out var e) ? e : null,
         RevocationReason: f.TryGetValue("revocationReason", out var r) ? r : null,
         Nonce: f["nonce"]);

@@ -38,7 +38,7 @@ public sealed class SignedDocument
 /// <summary>What a verification attempt found, and is allowed to tell the user.</summary>
 public sealed record VerifyResult(
     bool Ok,
-    string Reason,
+    string? Reason,
     string? Detail,
     string? Note,
     string? Kind,

@@ -101,8 +101,8 @@ public static class UpdateCheck
         var v = LicenseVerifier.Verify(
             wire, "update-manifest", now,
             publicKeys ?? UpdatePublicKeys,
-            product: "fileslock",
-            strict: false);
+            audience: "fileslock",
+            conformance: false);
         if (!v.Ok)
             return new UpdateDecision(UpdateOutcome.Unknown, null);
 
