@@ -251,9 +251,9 @@ public partial class MainWindow
         ShowDriveWhere();
         if (!hasPackage) return;
         var options = VaultGuard.ReadOptions(root!);
-        DriveOpenOnComputer.IsChecked = options.Place == OpenPlace.Computer;
+        DriveOpenOnComputer.IsChecked = options.Place == OpenPlace.OnComputer;
         // Every stored place other than Computer ticks the drive option.
-        DriveOpenOnDrive.IsChecked = options.Place != OpenPlace.Computer;
+        DriveOpenOnDrive.IsChecked = options.Place != OpenPlace.OnComputer;
         DriveBlockAdding.IsChecked = options.BlockAdding;
         DriveExistingNote.Text = Loc.T(hasStore ? "drive.existingNoteStore" : "drive.existingNote", DescribeDrive(drive!));
         // Say so when the place the vault really opens in differs from the stored options.
@@ -281,11 +281,11 @@ public partial class MainWindow
         var drive = _drives[at];
         var root = $"{drive.Letter}:\\";
         if (!FolderVault.IsVault(root)) { RefreshDrives(); return; }
-        var place = DriveOpenOnComputer.IsChecked == true ? OpenPlace.Computer : OpenPlace.Drive;
+        var place = DriveOpenOnComputer.IsChecked == true ? OpenPlace.OnComputer : OpenPlace.OnDrive;
         // A disabled box never saves a guard, so a non-NTFS drive cannot store BlockAdding = true.
         var blockAdding = DriveBlockAdding.IsChecked == true && DriveBlockAdding.IsEnabled;
         // Moving the place to the computer is refused while the vault is open on the drive.
-        if (place == OpenPlace.Computer && FolderVault.IsOpen(root))
+        if (place == OpenPlace.OnComputer && FolderVault.IsOpen(root))
         {
             Warn(Loc.T("drive.optionsLockFirst", DescribeDrive(drive)));
             return;

@@ -227,7 +227,7 @@ public partial class MainWindow : Window
             OpenStore(vault, knownSecret);
             return;
         }
-        if (!FolderVault.IsOpen(vault) && VaultGuard.EffectivePlace(vault) == OpenPlace.CurrentLocation)
+        if (!FolderVault.IsOpen(vault) && VaultGuard.EffectivePlace(vault) == OpenPlace.OnDrive)
         {
             // Match first, so the opener handed off to is the current one.
             await Offload("status.updating", _ => VaultOpener.Match(vault));

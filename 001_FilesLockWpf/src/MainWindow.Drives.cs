@@ -67,7 +67,7 @@ public partial class MainWindow
         var secret = DrivePassword.Password;
         var openerName = OpenerName(portable: true);
         // A checked box that is disabled does not block adding.
-        var options = new VaultOptions(DriveOpenOnComputer.IsChecked == true ? OpenPlace.Computer : OpenPlace.Place,
+        var options = new VaultOptions(DriveOpenOnComputer.IsChecked == true ? OpenPlace.OnComputer : OpenPlace.OnDrive,
             DriveBlockAdding.IsChecked == true && DriveBlockAdding.IsEnabled, "");
         // Asks CreateStore for 8 backup codes.
         var locked = await LockIntoStore(root, secret, 8, opener, openerName, options, lockNow: true,
@@ -82,7 +82,7 @@ public partial class MainWindow
             // Success is reported only once the store is no longer creating, meaning the move
             // finished.
             if (VaultStore.IsStore(root) && !VaultStore.IsCreating(root))
-                Say(Loc.T(options.Place == OpenPlace.Computer ? "drive.portableDoneComputer" : "drive.portableDone",
+                Say(Loc.T(options.Place == OpenPlace.OnComputer ? "drive.portableDoneComputer" : "drive.portableDone",
                     $"{drive.Letter}:", openerName) + (options.BlockAdding ? " " + Loc.T("drive.portableDoneBlocked") : ""), "Success");
         }
         RefreshDrives();

@@ -2,7 +2,10 @@ namespace FilesLock.Core;
 
 using System.Text.Json.Serialization;
 
-/// <summary>Identity of one data file: path, size, time and an optional hash.</summary>
+/// <summary>
+/// Identity of one data file: path, size, time and an optional hash - what a temp file had the
+/// moment FilesLock restored it from a sealed vault.
+/// </summary>
 public sealed class MountIdentity
 {
     /// <summary>The normalized path of the data file.</summary>
@@ -41,19 +44,24 @@ public sealed class MountRecord
     [JsonPropertyName("name")]
     public required string Name { get; init; }
 
-    /// <summary>The committed relative paths.</summary>
+    /// <summary>The committed relative paths: root-relative paths a session has handed back to the OS.</summary>
     [JsonPropertyName("paths")]
     public required List<string> Paths { get; init; }
 
-    /// <summary>The nonce of the sequence this mount loaded.</summary>
+    /// <summary>The nonce of the sequence this mount loaded, never changed afterwards.</summary>
     [JsonPropertyName("nonce")]
-    public string Nonce { get; init; }
+    public string Nonce { get; init; } = "";
 
     /// <summary>The process id that owns this mount, or <c>0</c> for an external or legacy mount.</summary>
     [JsonPropertyName("pid")]
     public int OwnerPid { get; init; }
 
-    /// <summary>The <see cref="Environment.TickCount64"/> at which the owner started, or <c>0</c>.</summary>
+    /// <summary>
+    /// The owner's process start time, in UTC ticks, or <c>0</c>.
+    ///
+    /// PIDs are reused. A PID alone is not an owner; PID plus start time is
+    /// effectively unique.
+    /// </summary>
     [JsonPropertyName("since")]
     public long OwnerStarted { get; init; }
 }

@@ -23,3 +23,18 @@ public sealed record OpenItem(
     /// </summary>
     public string DisplayName => Path.GetFileName(WorkingPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
 }
+
+/// <summary>What an <see cref="OpenItem"/> is.</summary>
+public enum OpenItemKind
+{
+    /// <summary>A single file opened beside its container. Must stay first: it is the default.</summary>
+    File,
+    /// <summary>A folder container opened into a working folder.</summary>
+    Folder,
+    /// <summary>A vault, open where it stands.</summary>
+    Vault,
+    /// <summary>A second open copy of a vault, found by itself; it can only be thrown away.</summary>
+    StrayVaultCopy,
+    /// <summary>A working copy found without a live session behind it.</summary>
+    OrphanCopy,
+}

@@ -131,3 +131,18 @@ public static class PasswordPolicy
         "nopassword",
     };
 }
+
+/// <summary>Why <see cref="PasswordPolicy.Check"/> refuses a password.</summary>
+public enum PasswordProblem
+{
+    /// <summary>Nothing wrong: the password may be used.</summary>
+    None,
+    /// <summary>Shorter than <see cref="PasswordPolicy.MinimumLength"/>.</summary>
+    TooShort,
+    /// <summary>The same few characters, or a short pattern, repeated.</summary>
+    Repetitive,
+    /// <summary>A run along the keyboard, the alphabet or the digits.</summary>
+    Sequence,
+    /// <summary>A widely used password, however it is dressed up.</summary>
+    Common,
+}

@@ -7,6 +7,8 @@ namespace FilesLock.Core;
 /// One opened item as it travels to the interface: the container on disk, the working
 /// copy, and enough context for the interface to close it safely later - including
 /// after a restart, since the marker on disk outlives the process that wrote it.
+/// Written inside a working directory; "container" names the encrypted file this
+/// working copy belongs to, and a missing "container" or "working" fails deserialization.
 /// </summary>
 public sealed class SessionMarker
 {
@@ -29,3 +31,8 @@ public sealed class SessionMarker
     [JsonPropertyName("openedUtc")]
     public DateTimeOffset OpenedUtc { get; init; }
 }
+
+// Source-generated serializer context for the marker.
+[JsonSourceGenerationOptions(WriteIndented = false)]
+[JsonSerializable(typeof(SessionMarker))]
+internal sealed partial class SessionJson : JsonSerializerContext;

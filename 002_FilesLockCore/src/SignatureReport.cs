@@ -26,3 +26,18 @@ public sealed record SignatureReport(
         => IsTrusted && Signer is not null &&
            organisations.Any(o => Signer.Contains(o, StringComparison.OrdinalIgnoreCase));
 }
+
+/// <summary>What Windows made of a file's Authenticode signature.</summary>
+public enum SignatureVerdict
+{
+    /// <summary>Signed, unaltered, and chained to a root this computer trusts.</summary>
+    Trusted,
+    /// <summary>No signature at all.</summary>
+    Unsigned,
+    /// <summary>Signed, but changed since it was signed.</summary>
+    Altered,
+    /// <summary>A real signature whose certificate does not chain to a trusted root.</summary>
+    UntrustedChain,
+    /// <summary>Any other refusal; <see cref="SignatureReport.Code"/> says which.</summary>
+    Rejected,
+}

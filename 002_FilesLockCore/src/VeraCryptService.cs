@@ -315,7 +315,7 @@ public static class VeraCryptService
 
             // The key file IS the FilesLock key: the container itself carries no password of its own.
             return FileLocker.LockFile(keyfilePath, volumePath + KeyExtension, password,
-                backupCodeCount: backupCodeCount, mixedCompute: false).BackupCodes;
+                backupCodeCount: backupCodeCount).BackupCodes;
         }
         finally
         {
@@ -352,7 +352,7 @@ public static class VeraCryptService
         {
             // From here the decrypted key exists on disk. The finally shreds it on every path,
             // including the space refusal just below.
-            FileLocker.UnlockFile(lockPath, keyfilePath, secret, preferMixedCompute: false);
+            FileLocker.UnlockFile(lockPath, keyfilePath, secret, consumeBackupCode: false);
 
             // The volume path is shortened only after the key has been unlocked, so a path problem
             // still costs the unlock work but never the backup code.

@@ -77,13 +77,13 @@ public sealed class OpenSession
     /// <summary>The session was taken on again from an earlier run rather than opened now.</summary>
     public bool WasLeftOpen { get; }
     /// <summary>True for a <b>vault</b> opened in Explorer.</summary>
-    public bool IsVault => _found?.Kind == OpenItemKind.VaultFolder;
+    public bool IsVault => _found?.Kind == OpenItemKind.Vault;
 
     /// <summary>
     /// A copy of a vault that no longer stands alone — found by itself. It is never locked by a
     /// timer.
     /// </summary>
-    public bool IsStrayCopy => _found?.Kind == OpenItemKind.StrayCopy;
+    public bool IsStrayCopy => _found?.Kind == OpenItemKind.StrayVaultCopy;
     /// <summary>True when locking back means a <b>passphrase</b> — and the timer never acts on it.</summary>
     public bool NeedsSecret => _found?.NeedsSecretToLock ?? false;
 
@@ -181,7 +181,7 @@ public sealed class OpenSession
             {
                 // A vault is open while the scanner still finds it from its root, and a marker
                 // likewise; otherwise the working path just has to exist.
-                return _found.Kind == OpenItemKind.VaultFolder
+                return _found.Kind == OpenItemKind.Vault
                     ? OpenItemScanner.FromVault(_found.VaultRoot!) is not null
                     : _found.MarkerPath is not null
                         ? OpenItemScanner.FromMarker(_found.MarkerPath) is not null
@@ -330,7 +330,7 @@ public sealed class OpenSession
             // Found items lock without progress reporting; only a vault folder goes on to
             // VaultOpener.Match.
             OpenItemActions.Lock(_found, null, Loc.T("vault.openerName"), null);
-            if (_found.Kind == OpenItemKind.VaultFolder)
+            if (_found.Kind == OpenItemKind.Vault)
             {
                 VaultOpener.Match(_found.VaultRoot!);
             }
