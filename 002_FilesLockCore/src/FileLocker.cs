@@ -106,12 +106,10 @@ public static class FileLocker
         IProgress<double>? progress = null,
         CancellationToken cancellationToken = default)
     {
-        // Issue 4: Leftovers is out of the build until the session classes it asks exist; these
-        // two lines come back with it.
-        // Leftovers.RefuseIfOpenInside(folderPath);
+        Leftovers.RefuseIfOpenInside(folderPath);
         // This runs before FromFolder so the index is built from the folder as it stands
         // afterwards.
-        // Leftovers.Clear(folderPath);
+        Leftovers.Clear(folderPath);
 
         var entries = ArchiveFormat.FromFolder(folderPath);
         if (entries.Count == 0)
