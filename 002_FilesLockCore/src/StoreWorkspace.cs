@@ -37,8 +37,11 @@ public sealed class StoreWorkspace
     }
 
     /// <summary>The name of a vault's workspace, taken from the vault's public key.</summary>
-    internal static string IdOf(string root)
-        => Convert.ToHexString(SHA256.HashData(FileLocker.VaultPublicKey(FolderVault.ContainerPath(root))))[..16].ToLowerInvariant();
+    internal static string IdOf(string root) => IdOfContainer(FolderVault.ContainerPath(root));
+
+    /// <summary>The same name, read from the vault's container.</summary>
+    internal static string IdOfContainer(string containerPath)
+        => Convert.ToHexString(SHA256.HashData(FileLocker.VaultPublicKey(containerPath)))[..16].ToLowerInvariant();
 
     /// <summary>The workspace kept in a folder, if there is one there.</summary>
     public static StoreWorkspace? At(string folder) => Load(folder);
@@ -129,6 +132,59 @@ public sealed class StoreWorkspace
 
     /// <summary>The working copies on the list.</summary>
     public IReadOnlyList<WorkingItem> Items => _document.Items;
+
+    /// <summary>Writes every changed working copy back into the vault, then shreds them all.</summary>
+    /// <remarks>
+    /// With nothing changed the vault is not touched, so a drive that is not plugged in does not
+    /// stop the copies going.
+    /// </remarks>
+    /// <returns>How many files were written back.</returns>
+    public int LockBack(IProgress<double>? progress = null, CancellationToken ct = default)
+    {
+        var changed = _document.Items.Where(i => File.Exists(WorkingFile(i.VaultPath))
+            && !VaultStore.Unchanged(WorkingFile(i.VaultPath), i.Size, i.ModifiedTicks, i.Sha256)).ToList();
+        if (changed.Count > 0 && !VaultIsThere())
+            throw new FilesLockException(
+                "The drive this vault is on is not connected, so the changed files were kept on this computer. Plug it in, then lock it again.");
+        // Refused before anything is written, rather than sealing a file still being saved.
+        foreach (var item in changed)
+        {
+            try { using var _ = new FileStream(WorkingFile(item.VaultPath), FileMode.Open, FileAccess.ReadWrite, FileShare.None); }
+            catch (IOException)
+            {
+                throw new FilesLockException(
+                    $"'{Path.GetFileName(WorkingFile(item.VaultPath))}' is open in another program. Close it there, then lock the folder again.");
+            }
+        }
+
+        var total = changed.Sum(WorkingSize);
+        long done = 0;
+        foreach (var item in changed)
+        {
+            var file = WorkingFile(item.VaultPath);
+            var size = WorkingSize(item);
+            VaultStore.Put(VaultRoot!, item.VaultPath, file, null, new ScaledProgress(progress!, done, size, total), ct);
+            done += size;
+            // Recorded as written at once, so a retry after a failure further on does not write it twice.
+            var written = new FileInfo(file);
+            string hash;
+            using (var stream = written.OpenRead()) hash = Convert.ToHexString(SHA256.HashData(stream));
+            _document.Items[_document.Items.IndexOf(item)] = new WorkingItem
+            {
+                VaultPath = item.VaultPath, Size = written.Length, ModifiedTicks = written.LastWriteTimeUtc.Ticks, Sha256 = hash,
+            };
+            Save();
+        }
+
+        Discard();
+        var left = _document.Items.Count;
+        if (left == 1)
+            throw new FilesLockException("Locked again - but one of its files is still open in another program, so it could not be removed. Close it there, then lock it again.");
+        if (left > 1)
+            throw new FilesLockException($"Locked again - but {left} of its files are still open in another program, so they could not be removed. Close them there, then lock it again.");
+        progress?.Report(1.0);
+        return changed.Count;
+    }
 
     /// <summary>Shreds every working copy and takes it off the list.</summary>
     /// <remarks>A copy that cannot be shredded stays on the list.</remarks>
