@@ -349,7 +349,7 @@ public partial class MainWindow
             case UpdateOutcome.UpToDate:
                 Info(Loc.T("update.upToDate", Version3()), Loc.T("settings.updates"));
                 break;
-            case UpdateOutcome.Offer:
+            case UpdateOutcome.Available:
                 await OfferUpdate(decision);
                 break;
             default:
@@ -374,7 +374,7 @@ public partial class MainWindow
         // Read before Remember, which may set or clear the stored requirement.
         var standing = settings.RequiredUpdateSequence > Updates.ThisBuild;
         Remember(decision, settings);
-        if (decision.Outcome != UpdateOutcome.Offer || decision.Manifest is not { } offered) return;
+        if (decision.Outcome != UpdateOutcome.Available || decision.Manifest is not { } offered) return;
         if (decision.Required(Updates.ThisBuild))
         {
             // A requirement that already stood was announced above; a new one is offered.
@@ -395,8 +395,6 @@ public partial class MainWindow
     private static void Remember(UpdateDecision decision, AppSettings settings)
     {
         if (decision.Manifest is not { } manifest) return;
-        // Paused or not-applicable decisions leave the stored requirement untouched.
-        if (decision.Outcome is UpdateOutcome.OnPause or UpdateOutcome.NotApplicable) return;
         if (decision.Required(Updates.ThisBuild))
         {
             // The stored sequence is the manifest's minimum, and it stays in force until a build

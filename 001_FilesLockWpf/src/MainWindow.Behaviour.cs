@@ -106,7 +106,7 @@ public partial class MainWindow
         {
             LicenseState.Expired => Loc.T("licence.expired"),
             LicenseState.WrongMachine => Loc.T("licence.wrongMachine"),
-            LicenseState.NeedsNewerVersion => Loc.T("licence.needsNewerVersion"),
+            LicenseState.NewerVersionRequired => Loc.T("licence.needsNewerVersion"),
             LicenseState.ClockTampered => Loc.T("licence.clockTampered"),
             LicenseState.Invalid when Licence.Session.Reason == "bad-signature"
                 => Loc.T("licence.updateRequired", Loc.T("support.email")),

@@ -361,7 +361,7 @@ public partial class MainWindow : Window
 
     // Making the thing
 
-    private static string Megabytes(long bytes) =>
+    internal static string Megabytes(long bytes) =>
         (bytes / (1024L * 1024)).ToString(System.Globalization.CultureInfo.InvariantCulture) + " MB";
 
     /// <summary>The gate, said in one place for both kinds of making the thing: may these sources be
