@@ -15,9 +15,6 @@ public static class Plan
     /// <summary>The capabilities the gate checks, in the order the plan table lists them.</summary>
     private static readonly string[] Gated = ["folders", "bundles", "selfOpening", "driveVault"];
 
-    /// <summary>One row of the plan table: what is measured, and where this plan stands on it.</summary>
-    public sealed record Row(string Label, string Value);
-
     /// <summary>The plan's own name when Strings holds one for its id, "Full plan" otherwise.</summary>
     public static string Name() =>
         Licence.Session.License is { } licence && Strings.English.ContainsKey("plan." + licence.PlanId)
@@ -56,31 +53,35 @@ public static class Plan
     /// <summary>True when the licence ends within <see cref="SoonDays"/> days.</summary>
     public static bool EndingSoon() => Ends() is { } last && (last - DateTime.Today).Days <= SoonDays;
 
-    /// <summary>The plan table: the term or the free stage, today's and this month's counts against their limits, the gated capabilities, and opening, which is always free.</summary>
-    public static IReadOnlyList<Row> Details()
+    /// <summary>
+    /// The plan table, one "what: where this plan stands" line a row: the term or the free stage,
+    /// today's and this month's counts against their limits, the gated capabilities, and opening,
+    /// which is always free.
+    /// </summary>
+    public static IReadOnlyList<string> Details()
     {
         Entitlements e = Licence.Entitlements;
         string unlimited = Loc.T("plan.unlimited");
-        var rows = new List<Row>();
+        var rows = new List<(string Key, string Value)>();
         if (!Licence.IsPaid)
         {
-            rows.Add(new(Loc.T("plan.row.freeStage"), Loc.T("plan.freeStage", Licence.DaysInstalled)));
+            rows.Add(("plan.row.freeStage", Loc.T("plan.freeStage", Licence.DaysInstalled)));
         }
         else if (Ends() is { } last)
         {
-            rows.Add(new(Loc.T("plan.row.term"), Date(last)));
+            rows.Add(("plan.row.term", Date(last)));
         }
-        rows.Add(new(Loc.T("plan.row.itemsPerDay"), e.IsUnlimitedItems ? unlimited : Loc.T("plan.usedOf", Math.Min(Licence.LockedToday, e.MaxLockedItems), e.MaxLockedItems)));
-        rows.Add(new(Loc.T("plan.row.maxSize"), e.IsUnlimitedItemSize ? unlimited : MainWindow.Megabytes(e.MaxBytesPerItem)));
+        rows.Add(("plan.row.itemsPerDay", e.IsUnlimitedItems ? unlimited : Loc.T("plan.usedOf", Math.Min(Licence.LockedToday, e.MaxLockedItems), e.MaxLockedItems)));
+        rows.Add(("plan.row.maxSize", e.IsUnlimitedItemSize ? unlimited : MainWindow.Megabytes(e.MaxBytesPerItem)));
         // A plan with no advanced locks at all has no month to count.
         if (e.MonthlyAdvancedLocks != 0)
         {
-            rows.Add(new(Loc.T("plan.row.monthly"), e.MonthlyAdvancedLocks < 0 ? unlimited : Loc.T("plan.usedOf", Math.Min(Licence.AdvancedThisMonth, e.MonthlyAdvancedLocks), e.MonthlyAdvancedLocks)));
-            rows.Add(new(Loc.T("plan.row.maxAdvanced"), e.MaxBytesAdvanced < 0 ? unlimited : MainWindow.Megabytes(e.MaxBytesAdvanced)));
+            rows.Add(("plan.row.monthly", e.MonthlyAdvancedLocks < 0 ? unlimited : Loc.T("plan.usedOf", Math.Min(Licence.AdvancedThisMonth, e.MonthlyAdvancedLocks), e.MonthlyAdvancedLocks)));
+            rows.Add(("plan.row.maxAdvanced", e.MaxBytesAdvanced < 0 ? unlimited : MainWindow.Megabytes(e.MaxBytesAdvanced)));
         }
-        rows.AddRange(Gated.Select(c => new Row(Loc.T("feature." + c.ToLowerInvariant()), Loc.T(e.Allows(c) ? "plan.included" : "plan.notIncluded"))));
-        rows.Add(new(Loc.T("plan.row.opening"), Loc.T("plan.always")));
-        return rows;
+        rows.AddRange(Gated.Select(c => ("feature." + c.ToLowerInvariant(), Loc.T(e.Allows(c) ? "plan.included" : "plan.notIncluded"))));
+        rows.Add(("plan.row.opening", Loc.T("plan.always")));
+        return rows.Select(r => Loc.T(r.Key) + ": " + r.Value).ToList();
     }
 
     /// <summary>Where a renewal is bought; the new key it gives is entered like the first.</summary>
