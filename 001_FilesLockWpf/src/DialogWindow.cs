@@ -9,6 +9,9 @@ namespace FilesLock.Wpf;
 /// <summary>Visual button kinds for the themed dialog.</summary>
 public enum DialogKind { Info, Success, Warning, Danger, Question }
 
+/// <summary>One button of the themed dialog: the default, the Esc answer, or the destructive choice.</summary>
+public sealed record DialogButton(string Text, bool IsPrimary = false, bool IsCancel = false, bool IsDestructive = false);
+
 /// <summary>A themed message/confirmation dialog — replaces every native MessageBox.</summary>
 public partial class DialogWindow : Window
 {

@@ -87,7 +87,7 @@ public partial class VaultBrowserWindow : Window
     {
         if (!Showing.TryGetValue(Path.GetFullPath(root), out var window)) return false;
         if (window.WindowState == WindowState.Minimized) window.WindowState = WindowState.Normal;
-        WindowChrome.ToFront(window);
+        WindowChrome.Raise(window);
         return true;
     }
 
