@@ -39,6 +39,16 @@ public sealed class AppSettings
     /// <summary>The last optional update offered, so a declined one is not asked again.</summary>
     public long AnnouncedUpdateSequence { get; set; }
 
+    /// <summary>The highest build sequence a signed manifest has shown, so an older one replayed is refused.</summary>
+    public long HighestUpdateSequence { get; set; }
+
+    /// <summary>The day the once-a-day check last ran; null before the first.</summary>
+    public DateTime? LastUpdateCheck { get; set; }
+
+    /// <summary>The program's own server (reports, activation, updates, licence status); empty
+    /// until a run points it somewhere, and then every request to it fails as offline.</summary>
+    public string ServerAddress { get; set; } = "";
+
     /// <summary>Minutes nobody touched the computer before open files lock themselves; 0 is never.</summary>
     public int AutoLockAfterMinutes { get; set; } = 30;
 
