@@ -268,7 +268,7 @@ public partial class MainWindow
         {
             if (!DialogWindow.Confirm(owner,
                     Loc.T("session.throwAwayConfirm", session.DisplayName),
-                    Loc.T("session.title"), danger: true))
+                    Loc.T("session.title"), destructive: true))
             {
                 return;
             }
@@ -396,7 +396,7 @@ public partial class MainWindow
             return false;
         }
 
-        Sessions.SettleAll(outcome.Result.Sealed);
+        Sessions.SettleAll(outcome.Result.Locked);
         var stuck = outcome.Result.Stuck;
 
         // Copied with ToList because the loop removes from and rewrites stuck. Only reachable ones

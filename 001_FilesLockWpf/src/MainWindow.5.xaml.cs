@@ -185,6 +185,13 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
+    /// A locked file of ours: a <c>.flock</c> container, or a program carrying one (a self-opening file).
+    /// </summary>
+    private static bool IsLockedFile(string path)
+        => File.Exists(path) && (path.EndsWith(FileLocker.Extension, StringComparison.OrdinalIgnoreCase)
+                                 || SelfExtracting.FindPayload(path) is not null);
+
+    /// <summary>
     /// <see cref="FolderVault.IsVault"/>, answering false where the folder can't be read.
     /// </summary>
     private static bool IsVaultSafe(string folder)

@@ -22,13 +22,13 @@ public partial class MainWindow : Window
 
     private async void OnCreateVault (object sender, RoutedEventArgs e)
     {
-        var path = this.VaultPath.Text.Trim();
+        var path = this.VaultNewPath.Text.Trim();
         // A blank or whitespace-only path does nothing; the list pattern matches only the empty
         // string left after Trim.
         if (path is [])
             return;
 
-        var size = VaultSize ();
+        var size = VaultSize.SelectedIndex >= 0 ? VaultSizes[VaultSize.SelectedIndex].Bytes : (long?)null;
         if (size is null)
             return;
 
@@ -37,7 +37,7 @@ public partial class MainWindow : Window
         // Checked before asking, so the prompt can warn that an existing file will be overwritten.
         var overwrite = File.Exists(path);
         if (!Confirm(
-                Loc.T(overwrite ? "vault.overwriteFile" : "vault.create", IOPath.GetFileName(path), VaultWords(size.Value)),
+                Loc.T(overwrite ? "vault.overwriteFile" : "vault.create", IOPath.GetFileName(path), FormatBytes(size.Value)),
                 Loc.T(overwrite ? "vault.overwriteButton" : "vault.createButton"), false))
             return;
 

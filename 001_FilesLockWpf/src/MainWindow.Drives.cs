@@ -65,7 +65,7 @@ public partial class MainWindow
 
         // Read before the fields are cleared below. They are cleared whatever the outcome.
         var secret = DrivePassword.Password;
-        var openerName = OpenerName(portable: true);
+        var openerName = OpenerName(wholeDrive: true);
         // A checked box that is disabled does not block adding.
         var options = new VaultOptions(DriveOpenOnComputer.IsChecked == true ? OpenPlace.OnComputer : OpenPlace.OnDrive,
             DriveBlockAdding.IsChecked == true && DriveBlockAdding.IsEnabled, "");

@@ -67,6 +67,15 @@ public partial class MainWindow
 
     private static string FetchFolder() => Path.Combine(Path.GetTempPath(), "FilesLock");
 
+    /// <summary>The VeraCrypt release this build fetches, from its publisher's own address. No SHA-256
+    /// is recorded for it yet, so only the publisher's signature can vouch for the download.</summary>
+    private static readonly VeraCryptRelease PinnedVeraCrypt = new("1.26.7", "VeraCrypt_Setup_x64_1.26.7.msi",
+        "https://launchpad.net/veracrypt/trunk/1.26.7/+download/VeraCrypt_Setup_x64_1.26.7.msi", "", true);
+
+    /// <summary>The release to fetch, once the person has agreed to fetching it; null when they decline.</summary>
+    private VeraCryptRelease? DownloadRelease()
+        => Confirm(Loc.T("vault.confirmFetch", PinnedVeraCrypt.Version), Loc.T("vault.install")) ? PinnedVeraCrypt : null;
+
     /// <summary>Why an installer must not be run, said as the one sentence each case wants.</summary>
     private static string Refusal(InstallerCheck check) => check.Verdict == InstallerVerdict.Unsigned
         ? Loc.T("vault.refuseUnsigned", Path.GetFileName(check.Path))

@@ -72,8 +72,8 @@ public partial class MainWindow : Window
                     {
                         // If sealing everything fails and the person declines to close anyway, the
                         // window stays open with its sessions intact.
-                        if (!await MainWindow.LockEverythingAsync(this)
-                            && !Confirm(Loc.T("session.closeAnyway"), Loc.T("session.title"), danger: true))
+                        if (!await LockEverythingAsync(this)
+                            && !Confirm(Loc.T("session.closeAnyway"), Loc.T("session.title"), destructive: true))
                             return;
                     }
                     finally { _closingInProgress = false; }
@@ -126,11 +126,11 @@ public partial class MainWindow : Window
                     {
                         RefreshDrives();
                         Say(Loc.T(sealed_.Count > 0 ? "drive.sealedBeforeRemoval" : "drive.sealFailed", root),
-                            sealed_.Count > 0 ? "Good" : "Danger");
+                            sealed_.Count > 0 ? "Success" : "Danger");
                     });
                 });
                 // This shows at once, before the seal has finished; the outcome replaces it later.
-                Say(Loc.T("drive.sealingBeforeRemoval", root), "Warning");
+                Say(Loc.T("drive.sealingBeforeRemoval", root), "WarnInk");
                 handled = true;
                 // Refusing this removal request holds the drive in place; sealing carries on in
                 // the background, and the pull has to be asked for again once it is done.
