@@ -72,8 +72,8 @@ public partial class MainWindow : Window
                     {
                         // If sealing everything fails and the person declines to close anyway, the
                         // window stays open with its sessions intact.
-                        if (!await MainWindow.LockEverythingAsync(this)
-                            && !Confirm(Loc.T("session.closeAnyway"), Loc.T("session.title"), danger: true))
+                        if (!await LockEverythingAsync(this)
+                            && !Confirm(Loc.T("session.closeAnyway"), Loc.T("session.title"), destructive: true))
                             return;
                     }
                     finally { _closingInProgress = false; }
