@@ -23,7 +23,7 @@ public sealed record DriveCandidate(
     /// Sizes under 1 GiB are shown in MiB, larger ones in GiB, both rounded to whole numbers. For
     /// example, 536,870,912 bytes shows as "512 MB" and 2,147,483,648 bytes as "2 GB".
     /// </summary>
-    private static string Gb(long bytes) => bytes < 1024 * 1024 * 1024
+    internal static string Gb(long bytes) => bytes < 1024 * 1024 * 1024
         ? $"{bytes / 1.048576e6:n0} MB"
         : $"{bytes / 1.073741824e9:n0} GB";
 

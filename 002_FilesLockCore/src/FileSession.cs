@@ -325,14 +325,15 @@ public sealed class FileSession : IDisposable
 
     // The marker is a small record of which file was open and where, so that a crash leaves
     // a file that can be locked again. It carries no secret. It is hidden and system; an
-    // existing marker is reset to normal attributes first so it can be written over.
-    private static void WriteMarker(string markerPath, string containerPath, string workingFile)
+    // existing marker is reset to normal attributes first so it can be written over. A working
+    // folder, or a vault's inner folder, is marked the same way with isFolder.
+    internal static void WriteMarker(string markerPath, string containerPath, string workingFile, bool isFolder = false)
     {
         var marker = new SessionMarker
         {
             ContainerPath = containerPath,
             WorkingPath = workingFile,
-            IsFolder = false,
+            IsFolder = isFolder,
             OpenedUtc = DateTimeOffset.UtcNow,
         };
         if (File.Exists(markerPath))
