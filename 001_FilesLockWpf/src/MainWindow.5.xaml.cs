@@ -234,7 +234,7 @@ public partial class MainWindow : Window
             OpenStore(vault, knownSecret);
             return;
         }
-        if (!FolderVault.IsOpen(vault) && VaultGuard.EffectivePlace(vault) == OpenPlace.OnDrive)
+        if (!FolderVault.IsOpen(vault) && VaultGuard.EffectivePlace(vault) == OpenPlace.OnComputer)
         {
             // Match first, so the opener handed off to is the current one.
             await Offload("status.updating", _ => VaultOpener.Match(vault));

@@ -102,6 +102,7 @@ public static partial class VaultStore
         return ArchiveFormat.EnumerateOwnFiles(full).Where(f =>
             !f.StartsWith(meta, StringComparison.OrdinalIgnoreCase)
             && !string.Equals(f, opener, StringComparison.OrdinalIgnoreCase)
+            && !FolderVault.IsOpener(f)
             && !f.EndsWith(".partial", StringComparison.OrdinalIgnoreCase)
             && !f.EndsWith(".relock", StringComparison.OrdinalIgnoreCase)
             && !f.EndsWith(".flworking", StringComparison.OrdinalIgnoreCase));
