@@ -50,6 +50,7 @@ public partial class MainWindow : Window
         Loc.LanguageChanged += ApplyLanguage;
         Sessions.Changed += RefreshOpenNow;
         Sessions.Changed += RefreshHome;   // the "sessions" quota figure moves with them
+        Sessions.Changed += SyncRemovalWatch;   // a drive is watched while something of it is open
         Sessions.Warning += _ => SessionBar.ShowBar();
 
         Sessions.AdoptFound(OpenJournal.Recall());
@@ -92,6 +93,7 @@ public partial class MainWindow : Window
         {
             Sessions.Changed -= RefreshOpenNow;
             Sessions.Changed -= RefreshHome;
+            Sessions.Changed -= SyncRemovalWatch;
         };
 
         SourceInitialized += (_, _) =>        // the message rides the window's own pump
@@ -114,9 +116,10 @@ public partial class MainWindow : Window
         if (msg == WM_DEVICECHANGE && wParam.ToInt64() == DBT_DEVICEQUERYREMOVE)
         {
             var root = _removalWatch.Root;   // DBT_DEVICEQUERYREMOVEFAILED does not reset ours
+            // Our own handle holds the drive in use, so it is let go whether or not the pull is refused.
+            _removalWatch.Stop();
             if (root is not null && VaultOpener.IsOpenVaultOn(root))
             {
-                _removalWatch.Stop();
                 Task.Run(() =>
                 {
                     var sealed_ = VaultOpener.SealOpenNow(root);   // unbounded: the pull waits on it
