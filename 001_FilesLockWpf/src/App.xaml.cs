@@ -51,9 +51,15 @@ public partial class App : Application
             "light" => AppTheme.Light,
             _ => AppTheme.System
         });
-        // The whole of it the first time; after that, only up to the lock.
+        // The whole of it on the first start after an update (or the install); after that, only up to the lock.
+        var firstOfBuild = settings.IntroBuild != Updates.ThisBuild;
         if (settings.ShowIntro)
-            IntroWindow.Play(!settings.FirstRunDone, ThemeManager.IsDark ? "dark" : "light");
+            IntroWindow.Play(firstOfBuild, ThemeManager.IsDark ? "dark" : "light");
+        if (firstOfBuild)
+        {
+            settings.IntroBuild = Updates.ThisBuild;
+            settings.Save();
+        }
 
         var main = new MainWindow();
         MainWindow = main;

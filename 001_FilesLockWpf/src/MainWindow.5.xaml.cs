@@ -208,8 +208,9 @@ public partial class MainWindow : Window
 
     public void HandleCommandLine(IReadOnlyList<string> args)
     {
-        // Every argument beginning with "--" counts as a switch and is never taken as a path.
-        var paths = args.Where(a => !a.StartsWith("--", StringComparison.Ordinal)).ToList();
+        // Every argument beginning with "--" counts as a switch and is never taken as a path. Explorer
+        // hands a drive root as "E:\", whose backslash escapes the closing quote: E:" arrives.
+        var paths = args.Where(a => !a.StartsWith("--", StringComparison.Ordinal)).Select(a => a.TrimEnd('"')).ToList();
         if (paths.Count == 0)
         {
             return;

@@ -118,6 +118,7 @@ public partial class ReportWindow : Window
     {
         this.InitializeComponent();
         this.FlowDirection = Loc.Direction;
+        this.Title = Loc.T("report.title");
 
         // Three parts, major.minor.build, e.g. 1.4.2; "?" when there is no entry assembly or
         // version.

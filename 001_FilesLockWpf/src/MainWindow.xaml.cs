@@ -239,6 +239,9 @@ public partial class MainWindow : Window
         var settings = ((App)Application.Current).Settings;
         settings.Language = code;
         settings.Save();
+        // The page the picker sits on writes its plan and about lines once, when it opens.
+        ShowPlan();
+        ShowIdentity();
         // Reinstalling rewrites the Explorer menu in the new language; file or permission failures
         // leave the old text, and the language change still stands.
         if (ShellIntegration.IsInstalled())

@@ -21,6 +21,9 @@ public sealed class AppSettings
     /// <summary>Play the intro at start.</summary>
     public bool ShowIntro { get; set; } = true;
 
+    /// <summary>The build whose first start has been; a start of any other plays the whole intro.</summary>
+    public long IntroBuild { get; set; }
+
     /// <summary>"dark", "light", or anything else for following Windows.</summary>
     public string Theme { get; set; } = "system";
 
