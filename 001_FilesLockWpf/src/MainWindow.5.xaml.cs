@@ -210,7 +210,8 @@ public partial class MainWindow : Window
     {
         // Every argument beginning with "--" counts as a switch and is never taken as a path. Explorer
         // hands a drive root as "E:\", whose backslash escapes the closing quote: E:" arrives.
-        var paths = args.Where(a => !a.StartsWith("--", StringComparison.Ordinal)).Select(a => a.TrimEnd('"')).ToList();
+        var paths = args.Where(a => !a.StartsWith("--", StringComparison.Ordinal))
+            .Select(a => a.EndsWith('"') ? a[..^1] + "\\" : a).ToList();
         if (paths.Count == 0)
         {
             return;
