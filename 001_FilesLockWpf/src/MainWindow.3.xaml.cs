@@ -35,11 +35,11 @@ public partial class MainWindow
         // The path is read before the await, so editing the box while the work runs cannot
         // redirect it.
         var path = ManagePath.Text;
-        var done = await Run("status.updating", _ =>
+        var done = await Run("status.updating", _ => AsVaultWriter(path, () =>
         {
             FileLocker.ChangePassword(path, current, fresh);
             return "done";
-        });
+        }));
         if (done is null) return;
         Say(Loc.T("manage.changed"), "Success");
         RefreshManage();
@@ -55,7 +55,7 @@ public partial class MainWindow
 
         var path = ManagePath.Text;
         var codes = await Run("status.updating",
-            _ => FileLocker.RegenerateBackupCodes(path, secret, 8));
+            _ => AsVaultWriter(path, () => FileLocker.RegenerateBackupCodes(path, secret, 8)));
         // A null result means nothing was regenerated, so no success is announced and no codes are
         // shown.
         if (codes is null) return;
@@ -84,11 +84,23 @@ public partial class MainWindow
         // The recovery code unlocks the container and the new password replaces the old one. The
         // codes returned are the only ones shown to the user.
         var newCodes = await Run("status.updating",
-            _ => FileLocker.ResetAccess(path, recovery, fresh, 8));
+            _ => AsVaultWriter(path, () => FileLocker.ResetAccess(path, recovery, fresh, 8)));
         if (newCodes is null) return;
         Say(Loc.T("manage.recovered"), "Success");
         new BackupCodesWindow(newCodes, Path.GetFileName(path)) { Owner = this }.ShowDialog();
         RefreshManage();
+    }
+
+    /// <summary>
+    /// A change to the header of the file on the Manage page. A vault's own container is changed
+    /// with the vault's write access, which a vault that blocks adding otherwise refuses.
+    /// </summary>
+    private static T AsVaultWriter<T>(string path, Func<T> change)
+    {
+        if (FolderVault.VaultOf(path) is not { } vault) return change();
+        T result = default!;
+        VaultGuard.WithWriteAccess(vault, () => result = change());
+        return result;
     }
 
     // --- work from the Open tab (re-locks on close) ---

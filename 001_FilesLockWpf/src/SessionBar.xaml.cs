@@ -53,7 +53,7 @@ namespace FilesLock.Wpf
                 Describe(session),
                 session.WarnedAt == null ? Visibility.Collapsed : Visibility.Visible,
                 MainWindow.PrimaryAction(session))).ToList();
-            if (Sessions.All.Any(session => session.WarnedAt == null)) _tick.Start(); else _tick.Stop();
+            if (Sessions.All.Any(session => session.WarnedAt != null)) _tick.Start(); else _tick.Stop();
             Subheading.Text = Loc.T("session.subheading");
             LockAllButton.Visibility = Sessions.Count > 1 ? Visibility.Visible : Visibility.Collapsed;
             // Closing here also clears _instance through the Closed handler.

@@ -14,7 +14,7 @@ public sealed record OpenItem(
     DateTimeOffset? OpenedUtc)
 {
     /// <summary>True for copies found without a live session, unless the copy is sealed.</summary>
-    public bool NeedsSecretToLock => Kind is OpenItemKind.OrphanCopy or OpenItemKind.StrayVaultCopy && !IsSealed;
+    public bool NeedsSecretToLock => Kind is OpenItemKind.File or OpenItemKind.Folder or OpenItemKind.OrphanCopy or OpenItemKind.StrayVaultCopy && !IsSealed;
     public bool CanLock => Kind != OpenItemKind.StrayVaultCopy;   // no opener, nothing to type at
 
     /// <summary>

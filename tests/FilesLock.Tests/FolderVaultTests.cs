@@ -179,6 +179,29 @@ public sealed class FolderVaultTests : IDisposable
         Assert.False(File.Exists(marker));
     }
 
+    /// <summary>A working copy a run went away from is found again needing its secret, and locks back with it.</summary>
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void LeftOpen_LocksBackWithItsSecret(bool folder)
+    {
+        var source = folder ? Path.GetDirectoryName(Write("left/a.txt", "alpha"))! : Write("left.txt", "alpha");
+        var container = (folder ? FileLocker.LockFolder(source, password: Pw, backupCodeCount: 0)
+            : FileLocker.LockFile(source, password: Pw, backupCodeCount: 0)).ContainerPath;
+        if (folder) Directory.Delete(source, recursive: true); else File.Delete(source);
+        var working = folder ? WorkspaceSession.Open(container, Pw).WorkingFolder : FileSession.Open(container, Pw).WorkingFile;
+        File.WriteAllText(folder ? Path.Combine(working, "a.txt") : working, "changed");
+
+        var item = OpenItemScanner.FromMarker(container + FileSession.MarkerSuffix)!;
+        Assert.True(item.NeedsSecretToLock);
+        OpenItemActions.Lock(item, Pw, OpenerName);
+
+        Assert.False(File.Exists(working) || Directory.Exists(working));
+        Assert.Null(OpenItemScanner.FromMarker(container + FileSession.MarkerSuffix));
+        var back = FileLocker.UnlockFile(container, Path.Combine(_dir, "back"), Pw).OutputPath;
+        Assert.Equal("changed", File.ReadAllText(folder ? Path.Combine(back, "a.txt") : back));
+    }
+
     [Fact]
     public void Scan_FindsWhatWasLeftOpen()
     {
