@@ -3,21 +3,8 @@ using FilesLock.Core;
 namespace FilesLock.Tests;
 
 /// <summary>The file jobs of FileLocker and its neighbours, each through the public calls the program makes.</summary>
-public sealed class CoreFileTests : IDisposable
+public sealed class CoreFileTests : TempFolder
 {
-    const string Pw = "correct horse battery";
-    readonly string _dir = Directory.CreateTempSubdirectory("flock-core-").FullName;
-
-    public void Dispose() => Directory.Delete(_dir, recursive: true);
-
-    string Write(string relative, string text)
-    {
-        var path = Path.Combine(_dir, relative);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, text);
-        return path;
-    }
-
     (string Container, IReadOnlyList<string> Codes) LockOne(int codes = 2)
     {
         var source = Write("note.txt", "secret words");

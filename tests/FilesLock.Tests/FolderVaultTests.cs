@@ -5,21 +5,9 @@ using FilesLock.Core;
 namespace FilesLock.Tests;
 
 /// <summary>Folder vaults, working folders and the sweep for open items, through the calls the program makes.</summary>
-public sealed class FolderVaultTests : IDisposable
+public sealed class FolderVaultTests : TempFolder
 {
-    const string Pw = "correct horse battery";
     const string OpenerName = "Open me.exe";
-    readonly string _dir = Directory.CreateTempSubdirectory("flock-vault-").FullName;
-
-    public void Dispose() => Directory.Delete(_dir, recursive: true);
-
-    string Write(string relative, string text)
-    {
-        var path = Path.Combine(_dir, relative);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, text);
-        return path;
-    }
 
     /// <summary>
     /// An opener for the tests: a managed assembly whose product is the opener's. Off Windows,

@@ -5,16 +5,12 @@ using FilesLock.Licensing;
 namespace FilesLock.Tests;
 
 /// <summary>The licensing jobs, on documents signed with a key pair the tests make.</summary>
-public sealed class LicensingTests : IDisposable
+public sealed class LicensingTests : TempFolder
 {
     static readonly ECDsa Key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
     static readonly string[] Keys = [Convert.ToBase64String(Key.ExportSubjectPublicKeyInfo())];
     static readonly DateTimeOffset Now = new(2026, 6, 1, 12, 0, 0, TimeSpan.Zero);
     const string Machine = "ab12cd";
-
-    readonly string _dir = Directory.CreateTempSubdirectory("fl-lic-").FullName;
-
-    public void Dispose() => Directory.Delete(_dir, true);
 
     /// <summary>Signs v=1 key=value lines with the preamble for <paramref name="kind"/>.</summary>
     static SignedDocument Sign(string kind, string body, ECDsa? key = null, string head = "v=1\nalg=ES256", string audience = "fileslock")

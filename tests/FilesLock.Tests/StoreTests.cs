@@ -3,11 +3,9 @@ using FilesLock.Core;
 namespace FilesLock.Tests;
 
 /// <summary>The drive store: made over a folder, filled, opened, changed and tidied as the program does it.</summary>
-public sealed class StoreTests : IDisposable
+public sealed class StoreTests : TempFolder
 {
-    const string Pw = "correct horse battery";
     const string OpenerName = "Open me.exe";
-    readonly string _dir = Directory.CreateTempSubdirectory("flock-store-").FullName;
     readonly string _root;
     readonly string _savedBase = StoreWorkspace.BaseFolder;
 
@@ -17,18 +15,10 @@ public sealed class StoreTests : IDisposable
         StoreWorkspace.BaseFolder = Path.Combine(_dir, "open");
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
         StoreWorkspace.BaseFolder = _savedBase;
-        Directory.Delete(_dir, recursive: true);
-    }
-
-    string Write(string relative, string text)
-    {
-        var path = Path.Combine(_dir, relative);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, text);
-        return path;
+        base.Dispose();
     }
 
     /// <summary>A store over the vault folder with everything moved in, as the drive lock does it.</summary>
