@@ -179,8 +179,9 @@ public partial class MainWindow
     // Keep the removal watch pointed at the drive whose opener is currently open, if any.
     private void SyncRemovalWatch()
     {
-        // Only one drive is watched at a time: the first listed drive whose opener is open.
-        var root = _drives.Select(d => $"{d.Letter}:\\")
+        // Only one drive is watched at a time: the first connected drive whose opener is open,
+        // whatever page is showing.
+        var root = VeraCryptService.ExternalDrives(DriveIncludeFixed?.IsChecked == true).Select(d => $"{d.Letter}:\\")
                           .FirstOrDefault(VaultOpener.IsOpenVaultOn);
         // Roots are compared case-insensitively, so an unchanged target does not restart the
         // watch.

@@ -100,6 +100,7 @@ public partial class MainWindow : Window
         {
             if (PresentationSource.FromVisual(this) is System.Windows.Interop.HwndSource src)
                 src.AddHook(OnDeviceMessage);
+            SyncRemovalWatch();   // the window has its handle only now
         };
 
         // Runs off the UI thread so a slow drive does not hold up the first paint.

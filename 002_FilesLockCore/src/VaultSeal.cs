@@ -62,29 +62,32 @@ public static class VaultSeal
         // Checked before any key work, so an unknown algorithm fails with its own message.
         if (seal.Algorithm != Algorithm)
             throw new CorruptContainerException("This vault was sealed by a newer version of Files Lock.");
-        using var recipient = ECDiffieHellman.Create();
-        recipient.ImportSubjectPublicKeyInfo(seal.PublicKey, out _);
-        // The public point comes from the seal's stored key, so the private scalar must belong to
-        // that key.
-        using var me = ECDiffieHellman.Create(new ECParameters
-        {
-            Curve = ECCurve.NamedCurves.nistP256,
-            Q = recipient.ExportParameters(false).Q, D = privateScalar
-        });
-        using var theirs = ECDiffieHellman.Create();
-        theirs.ImportSubjectPublicKeyInfo(seal.EphemeralPublicKey, out _);
-        var kek = Kek(me, theirs.PublicKey, containerId);
         try
         {
-            var fileKey = new byte[seal.Wrapped.Length];
-            using var aes = new AesGcm(kek, TagSize);
-            // A wrong scalar, altered bytes or a different container id all fail the tag and
-            // surface as CorruptContainerException.
-            try { aes.Decrypt(seal.Nonce, seal.Wrapped, seal.Tag, fileKey, Aad(containerId)); }
-            catch (CryptographicException) { throw new CorruptContainerException("This vault's seal does not match its key. The file may have been altered."); }
-            return fileKey;
+            using var recipient = ECDiffieHellman.Create();
+            recipient.ImportSubjectPublicKeyInfo(seal.PublicKey, out _);
+            // The public point comes from the seal's stored key, so the private scalar must belong to
+            // that key.
+            using var me = ECDiffieHellman.Create(new ECParameters
+            {
+                Curve = ECCurve.NamedCurves.nistP256,
+                Q = recipient.ExportParameters(false).Q, D = privateScalar
+            });
+            using var theirs = ECDiffieHellman.Create();
+            theirs.ImportSubjectPublicKeyInfo(seal.EphemeralPublicKey, out _);
+            var kek = Kek(me, theirs.PublicKey, containerId);
+            try
+            {
+                var fileKey = new byte[seal.Wrapped.Length];
+                using var aes = new AesGcm(kek, TagSize);
+                aes.Decrypt(seal.Nonce, seal.Wrapped, seal.Tag, fileKey, Aad(containerId));
+                return fileKey;
+            }
+            finally { CryptographicOperations.ZeroMemory(kek); }
         }
-        finally { CryptographicOperations.ZeroMemory(kek); }
+        // A wrong scalar, altered bytes or stored keys, or a different container id all fail the
+        // key work or the tag and surface as CorruptContainerException.
+        catch (CryptographicException) { throw new CorruptContainerException("This vault's seal does not match its key. The file may have been altered."); }
     }
 
     static byte[] Kek(ECDiffieHellman mine, ECDiffieHellmanPublicKey theirs, byte[] containerId)

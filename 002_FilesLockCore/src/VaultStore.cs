@@ -436,8 +436,16 @@ public static partial class VaultStore
             throw new CorruptContainerException("The container header is malformed.");
         var sealBytes = new byte[sealLength];
         source.ReadExactly(sealBytes);
-        var seal = JsonSerializer.Deserialize(sealBytes, StoreJson.Default.SealRecord)
+        SealRecord seal;
+        try
+        {
+            seal = JsonSerializer.Deserialize(sealBytes, StoreJson.Default.SealRecord)
                    ?? throw new CorruptContainerException("The container header is empty.");
+        }
+        catch (JsonException ex)
+        {
+            throw new CorruptContainerException("The container header could not be parsed.", ex);
+        }
         source.ReadExactly(number);
         var key = VaultSeal.Unwrap(seal, scalar, id);
         try

@@ -142,6 +142,17 @@ public sealed class StoreTests : TempFolder
         Assert.Throws<CorruptContainerException>(() => VaultStore.Extract(index, entry, target));
         Assert.False(File.Exists(target));
         Assert.False(File.Exists(target + ".partial"));
+
+        // A seal that is not JSON, or whose stored key is altered, is refused the same way.
+        file = Path.Combine(VaultStore.ObjectsPath(_root), index.Find("c.txt").ObjectId);
+        var whole = File.ReadAllBytes(file);
+        foreach (var at in new[] { 4, System.Text.Encoding.Latin1.GetString(whole).IndexOf("\"pub\":\"") + 40 })
+        {
+            bytes = (byte[])whole.Clone();
+            bytes[at] = (byte)(bytes[at] == 'A' ? 'B' : 'A');
+            File.WriteAllBytes(file, bytes);
+            Assert.Throws<CorruptContainerException>(() => VaultStore.Extract(index, index.Find("c.txt"), target));
+        }
     }
 
     [Fact]

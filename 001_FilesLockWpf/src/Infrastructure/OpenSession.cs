@@ -212,8 +212,13 @@ public sealed class OpenSession
     /// <summary>True while the timer is locking this session.</summary>
     public bool AutoLocking { get; set; }
 
+    /// <summary>Lets go of what this process still holds for a session that has gone from outside.</summary>
     public void Forget()
     {
+        _live?.Dispose();
+        _live = null;
+        _liveIndex?.Dispose();
+        _liveIndex = null;
     }
 
     /// <summary>
