@@ -35,8 +35,11 @@ public partial class DialogWindow : Window
     public static int Show(Window? owner, DialogKind kind, string title, string message,
                            params DialogButton[] buttons)
     {
-        // Without an owner, CenterOwner has nothing to centre on, so the main window stands in.
-        var win = new DialogWindow { Owner = owner ?? Application.Current.MainWindow };
+        // Without an owner, CenterOwner has nothing to centre on, so the main window stands in once
+        // it is on screen. At startup the main window may be unshown, closed, or this dialog itself.
+        var win = new DialogWindow();
+        var standIn = owner ?? Application.Current.MainWindow;
+        if (standIn is not null && standIn != win && PresentationSource.FromVisual(standIn) is not null) win.Owner = standIn;
         win.Compose(kind, title, message, buttons);
         win.ShowDialog();
         return win._result;

@@ -239,7 +239,12 @@ public partial class MainWindow : Window
         if (!FolderVault.IsOpen(vault) && VaultGuard.EffectivePlace(vault) == OpenPlace.OnComputer)
         {
             // Match first, so the opener handed off to is the current one.
-            await Offload("status.updating", _ => VaultOpener.Match(vault));
+            var unmatched = await Offload("status.updating", _ => VaultOpener.Match(vault));
+            if (unmatched is not null)
+            {
+                Warn(ErrorText.For(unmatched));
+                return;
+            }
             var bundled = VaultOpener.Bundled();
             var opener = bundled is null
                 // Only a declared opener, never just any ".exe" found in the folder.

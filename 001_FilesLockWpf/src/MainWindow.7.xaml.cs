@@ -42,7 +42,7 @@ public partial class MainWindow : Window
             return;
 
         var codes = await Run ("vault.creating", _ =>
-            VeraCryptService.CreateVault(path, size.Value, password, 8, default));
+            VeraCryptService.CreateVault(path, size.Value, password, (int?)LockCodeCount.SelectedItem ?? 8, default));
         if (codes is null)
             return;
 

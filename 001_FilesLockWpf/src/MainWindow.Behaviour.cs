@@ -248,6 +248,8 @@ public partial class MainWindow
             string? opener2 = FindOpener();
             if (opener2 is null) { Warn(Loc.T("vault.noOpener")); return; }
             if (!OpenerIsSafeToShip(opener2)) { return; }
+            // Already checked and accepted: the vault below is not asked about it a second time.
+            opener = opener2;
 
             string? gathered = GatherIntoFolder(sources);
             if (gathered is null) { return; }
@@ -255,7 +257,7 @@ public partial class MainWindow
             sources = new() { gathered };
         }
 
-        if (asVault)
+        if (asVault && opener is null)
         {
             opener = FindOpener();
             if (opener is null) { Warn(Loc.T("vault.noOpener")); return; }

@@ -87,13 +87,14 @@ public partial class MainWindow : Window
             }
             VaultBrowserWindow.CloseAll();
         };
-        // Sessions outlives the window, so its handlers are removed here to stop it calling into a
-        // closed window.
+        // Sessions and Loc outlive the window, so their handlers are removed here to stop them calling
+        // into a closed window.
         Closed += (_, _) =>
         {
             Sessions.Changed -= RefreshOpenNow;
             Sessions.Changed -= RefreshHome;
             Sessions.Changed -= SyncRemovalWatch;
+            Loc.LanguageChanged -= ApplyLanguage;
         };
 
         SourceInitialized += (_, _) =>        // the message rides the window's own pump

@@ -40,6 +40,7 @@ public partial class VaultBrowserWindow : Window
     private bool _reshaped;          // something was renamed or deleted this session: worth a tidy on close
     private readonly string _name;   // the folder's name: title and heading
     private Row _renaming;           // the row the rename panel is open for
+    private Task _work = Task.CompletedTask;   // the operation last run off the UI thread
 
     public VaultBrowserWindow(string root, StoreIndex index)
     {
@@ -107,8 +108,9 @@ public partial class VaultBrowserWindow : Window
     {
         // The list is copied first because Close raises Closed, which removes the window from
         // Showing while the loop is still running. Setting _closeNow first makes OnClosingWindow
-        // let the window go without asking, locking back or tidying.
-        foreach (var window in Showing.Values.ToList()) { window._closeNow = true; window.Close(); }
+        // let the window go without asking, locking back or tidying. An operation still running is
+        // waited for, so the index is not disposed under it and the vault is not left half-written.
+        foreach (var window in Showing.Values.ToList()) { window._closeNow = true; Task.WaitAny(window._work); window.Close(); }
     }
 
     // ---------------------------------------------------------------- view
@@ -792,7 +794,7 @@ public partial class VaultBrowserWindow : Window
         });
         try
         {
-            await Task.Run(() => work(progress));
+            await (_work = Task.Run(() => work(progress)));
             return null;
         }
         catch (Exception e) when (e is FilesLockException or IOException or UnauthorizedAccessException or ArgumentException or OperationCanceledException)

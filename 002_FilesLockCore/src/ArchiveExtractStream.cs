@@ -227,8 +227,10 @@ internal sealed class ArchiveExtractStream : Stream
             throw new CorruptContainerException($"'{relativePath}' is not a usable name.");
 
         var target = Path.GetFullPath(Path.Combine(_root, Path.Combine(sanitised.ToArray())));
-        // The separator is appended so that a root of "C:\out" does not accept "C:\outside\x".
-        if (!target.StartsWith(_root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
+        // The separator is appended so that a root of "C:\out" does not accept "C:\outside\x"; a root
+        // that already ends in one, such as "C:\out\" or "D:\", keeps it.
+        var prefix = Path.EndsInDirectorySeparator(_root) ? _root : _root + Path.DirectorySeparatorChar;
+        if (!target.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)
             && !target.Equals(_root, StringComparison.OrdinalIgnoreCase))
         {
             throw new CorruptContainerException($"'{relativePath}' tries to escape the target folder.");

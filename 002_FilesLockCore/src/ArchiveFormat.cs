@@ -70,7 +70,8 @@ public static class ArchiveFormat
     /// </param>
     public static List<ArchiveEntry> FromFolder(string folderPath, Func<string, bool>? skip = null)
     {
-        var root = Path.GetFullPath(folderPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        // A drive's root keeps its separator: "D:" alone would name the current folder on D.
+        var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(folderPath));
         // A missing path and a path that names a file both end here.
         if (!Directory.Exists(root))
             throw new DirectoryNotFoundException($"'{folderPath}' is not a folder.");

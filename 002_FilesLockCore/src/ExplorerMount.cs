@@ -224,7 +224,7 @@ public sealed partial class ExplorerMount : IDisposable {
                 if (identity.Length > 4000) {
                     // Windows keeps this inside its own records; an absurdly long path keeps
                     // identifying the file by its leaf name instead of failing to appear.
-                    identity = Encoding.UTF8.GetBytes(entry?.Path ?? name)[..4000];
+                    identity = Encoding.UTF8.GetBytes(entry?.Path ?? name).Take(4000).ToArray();
                 }
 
                 // RelativeFileName is read as a null-terminated wide string, which is why the '\0'
@@ -321,9 +321,8 @@ public sealed partial class ExplorerMount : IDisposable {
             Interlocked.Increment(ref _fetched);
         } catch {
             // Windows insists every requested range is completed exactly once: finish what
-            // was sent, error out the rest.
+            // was sent, error out the rest, and let nothing fail it a second time.
             output.FailRest(requiredOffset, requiredLength);
-            throw;
         }
     }
 

@@ -34,6 +34,8 @@ public static class SecureDelete
             return;
         }
 
+        // A read-only file is made writable first, so it is overwritten like any other.
+        File.SetAttributes(path, FileAttributes.Normal);
         try
         {
             var length = new FileInfo(path).Length;
@@ -70,11 +72,10 @@ public static class SecureDelete
         }
         catch (UnauthorizedAccessException)
         {
-            // Read-only or locked; deletion below will surface the real error.
+            // Locked or denied; deletion below will surface the real error.
         }
 
         // Failures here are not caught and reach the caller.
-        File.SetAttributes(path, FileAttributes.Normal);
         File.Delete(path);
     }
 

@@ -276,11 +276,12 @@ public static class VeraCryptService
         var keyfilePath = TemporaryKeyfile();
         // The volume is formatted under a temporary name and only moved to volumePath after the
         // checks below. A failed create never leaves a partial container at the requested path.
-        var tempPath = Path.Combine(Path.GetTempPath(), "flock-vc-" + Guid.NewGuid().ToString("N") + VolumeExtension);
+        // The temp folder exists, so it is the part shortened; the volume file does not exist yet.
+        var tempPath = Path.Combine(ShortPath(Path.GetTempPath()), "flock-vc-" + Guid.NewGuid().ToString("N") + VolumeExtension);
 
         // This check runs before the keyfile is written and before the try, so a refusal leaves
         // nothing to shred.
-        if (HasSpace(ShortPath(tempPath)))
+        if (HasSpace(tempPath))
         {
             // A temporary folder under a space in the user's name cannot be handed to VeraCrypt.
             throw new FilesLockException("This computer's temporary folder has a space in its path and cannot be shortened, which VeraCrypt cannot handle. Set TEMP to a path without spaces and try again.");
@@ -314,8 +315,18 @@ public static class VeraCryptService
             File.Move(tempPath, volumePath, overwrite: true);
 
             // The key file IS the FilesLock key: the container itself carries no password of its own.
-            return FileLocker.LockFile(keyfilePath, volumePath + KeyExtension, password,
-                backupCodeCount: backupCodeCount).BackupCodes;
+            try
+            {
+                return FileLocker.LockFile(keyfilePath, volumePath + KeyExtension, password,
+                    backupCodeCount: backupCodeCount).BackupCodes;
+            }
+            catch
+            {
+                // Without its key the container can never be opened, so it does not stay at the
+                // requested path.
+                File.Delete(volumePath);
+                throw;
+            }
         }
         finally
         {

@@ -238,7 +238,8 @@ public sealed class CoreFileTests : TempFolder
 
         var target = Path.Combine(_dir, "out");
         using (var read = new ArchiveReadStream(entries))
-        using (var extract = new ArchiveExtractStream(target))
+        // A target given with its trailing separator is the same folder.
+        using (var extract = new ArchiveExtractStream(target + Path.DirectorySeparatorChar))
         {
             Assert.Equal(ArchiveFormat.TotalLength(entries), read.Length);
             // Odd-sized pieces split headers across writes.
