@@ -210,7 +210,9 @@ public partial class MainWindow
             ? Path.Combine(Path.GetDirectoryName(_sources[0])!, "Locked files.flock")
             : _sources[0].TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + ".flock";
 
-        if (File.Exists(target) && !Confirm(Loc.T("lock.replace"), Loc.T("lock.replaceTitle"), destructive: true))
+        // A self-opening lock ends as the ".exe" beside the target, so that one is replaced too.
+        if ((File.Exists(target) || LockSelfOpen.IsChecked == true && File.Exists(Path.ChangeExtension(target, SelfExtracting.Extension)))
+            && !Confirm(Loc.T("lock.replace"), Loc.T("lock.replaceTitle"), destructive: true))
         {
             return;
         }

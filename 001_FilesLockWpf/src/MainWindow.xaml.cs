@@ -301,7 +301,12 @@ public partial class MainWindow : Window
         if (_sourceKind == SourceKind.Folder)
         {
             var dlg = new OpenFolderDialog { Title = Loc.T("lock.pickFolder") };
-            if (dlg.ShowDialog(this) == true) _sources.Add(dlg.FolderName);
+            if (dlg.ShowDialog(this) == true)
+            {
+                // A whole drive goes to its own page, as it does when dropped.
+                if (IsDriveRoot(dlg.FolderName)) ShowDrive(char.ToUpperInvariant(dlg.FolderName[0]));
+                else _sources.Add(dlg.FolderName);
+            }
         }
         else
         {

@@ -41,6 +41,7 @@ public partial class VaultBrowserWindow : Window
     private readonly string _name;   // the folder's name: title and heading
     private Row _renaming;           // the row the rename panel is open for
     private Task _work = Task.CompletedTask;   // the operation last run off the UI thread
+    private bool _autoLocking;       // auto-lock is locking back: later ticks leave it to finish
 
     public VaultBrowserWindow(string root, StoreIndex index)
     {
@@ -392,6 +393,9 @@ public partial class VaultBrowserWindow : Window
         }
         // A drop holding only empty folders does nothing.
         if (pairs.Count == 0) return;
+        // Two sources under one name would leave only the later in the vault once both originals go.
+        var twice = pairs.GroupBy(p => p.VaultPath, StringComparer.OrdinalIgnoreCase).FirstOrDefault(g => g.Count() > 1);
+        if (twice is not null) { DialogWindow.Warn(this, Loc.T("browser.renameExists", twice.Key[(twice.Key.LastIndexOf('/') + 1)..])); return; }
 
         var open = OpenPaths();
         // FirstOrDefault on a tuple gives the default tuple, whose VaultPath is null; that null is
@@ -734,8 +738,9 @@ public partial class VaultBrowserWindow : Window
     private async void Watch()
     {
         // A tick during an operation is skipped, and the next tick comes 15 seconds later, so
-        // auto-lock can run up to one interval late.
-        if (_busy || _closeNow) return;
+        // auto-lock can run up to one interval late. A tick while auto-lock's own failure is on
+        // screen is skipped too, so it is not tried and shown again.
+        if (_busy || _closeNow || _autoLocking) return;
         // Once the vault's own folder is gone, the window closes with no question and no locking
         // back.
         if (!Directory.Exists(FolderVault.MetaPath(_root)))
@@ -748,6 +753,7 @@ public partial class VaultBrowserWindow : Window
         {
             // The window closes even when locking back failed; LockBack has already shown the
             // failure and the working copies stay.
+            _autoLocking = true;
             await LockBack();
             _closeNow = true;
             Close();

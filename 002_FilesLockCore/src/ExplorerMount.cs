@@ -417,9 +417,14 @@ public sealed partial class ExplorerMount : IDisposable {
                     "The drive this vault is on is not connected, so the changed files were kept on this computer. Plug it in, then lock it again.");
             }
             // Renames first, so a put that reuses one of those names cannot collide while
-            // the old name is still taken.
-            foreach (var (oldPath, newPath) in moves) {
-                VaultStore.Move(record.VaultRoot, oldPath, newPath);
+            // the old name is still taken. Each passes through a name of its own, so a rename
+            // onto a name another rename frees ("b" to "c", "a" to "b") overwrites nothing.
+            var aside = moves.Select(_ => ".flock-moving-" + Guid.NewGuid().ToString("N")).ToList();
+            for (int i = 0; i < moves.Count; i++) {
+                VaultStore.Move(record.VaultRoot, moves[i].Old, aside[i]);
+            }
+            for (int i = 0; i < moves.Count; i++) {
+                VaultStore.Move(record.VaultRoot, aside[i], moves[i].New);
             }
             // The total is at least 1, so it is never zero, even when there is nothing to put or
             // every put is empty. For example, puts of 300 and 700 bytes report from 0 and from
