@@ -1,8 +1,4 @@
-using System.Text.Encodings.Web;
-using System.Text.Json;
-using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
-using Isopoh.Cryptography.Argon2;
 
 namespace FilesLock.Core;
 

@@ -1,7 +1,5 @@
 namespace FilesLock.Core;
 
-using System.Runtime.InteropServices;
-
 /// <summary>
 /// The half of the mount that talks to the cloud filter itself: connecting the callbacks, and
 /// reading back the identity a placeholder was made with.
