@@ -235,8 +235,8 @@ public static class FileLocker
         // 32 bytes for AES-256. The 16-byte id matches the fixed id slot in ChunkAad, and the
         // 4-byte base matches the prefix in ChunkNonce.
         var fileKey = RandomNumberGenerator.GetBytes(32);
-        var containerId = RandomNumberGenerator.GetBytes(16);
-        var nonceBase = RandomNumberGenerator.GetBytes(4);
+        var containerId = RandomNumberGenerator.GetBytes(ContainerIdSize);
+        var nonceBase = RandomNumberGenerator.GetBytes(NonceBaseSize);
 
         // In a sealed container the protectors do not hold the file key
         // itself: they hold the seal's key, and the file key is carried in
@@ -264,7 +264,7 @@ public static class FileLocker
                 // Reserve the header region, then stream the body, then
                 // rewrite the header at offset 0 where now the real tags
                 // (chunk count, nonces, protectors) are known.
-                dest.Write(new byte[16 + DefaultHeaderRegion - 2]);
+                dest.Write(new byte[FixedPrefixSize + DefaultHeaderRegion]);
 
                 var digest = EncryptBody(source, dest, fileKey, containerId, nonceBase,
                                          DefaultChunkSize, totalLength, progress, cancellationToken);
@@ -498,7 +498,7 @@ public static class FileLocker
         // A vault reseal gets both a new body key and a new nonce base. The protectors are
         // untouched because they hold the seal key, not this one.
         var fileKey = RandomNumberGenerator.GetBytes(32);
-        var nonce = RandomNumberGenerator.GetBytes(4);
+        var nonce = RandomNumberGenerator.GetBytes(NonceBaseSize);
 
         var temp = containerPath + ".relock";
         try
@@ -511,7 +511,7 @@ public static class FileLocker
 
             using (var dest = new FileStream(temp, FileMode.Create, FileAccess.ReadWrite, FileShare.None, DefaultChunkSize))
             {
-                dest.Write(new byte[16 + DefaultHeaderRegion - 2]);
+                dest.Write(new byte[FixedPrefixSize + DefaultHeaderRegion]);
 
                 var digest = EncryptBody(source, dest, fileKey, header.ContainerId, nonce, DefaultChunkSize, sourceLength, progress, CancellationToken.None);
 
@@ -627,7 +627,7 @@ public static class FileLocker
 
             // The file key stays the same on a relock, so a fresh nonce base keeps the new body's
             // chunk nonces from repeating the old body's under that key.
-            var nonce = RandomNumberGenerator.GetBytes(4);
+            var nonce = RandomNumberGenerator.GetBytes(NonceBaseSize);
 
             var temp = containerPath + ".relock";
             try
@@ -655,7 +655,7 @@ public static class FileLocker
                     // old offset. Everything after this point is laid out relative to it.
                     var payloadStart = dest.Position;
 
-                    dest.Write(new byte[16 + DefaultHeaderRegion - 2]);
+                    dest.Write(new byte[FixedPrefixSize + DefaultHeaderRegion]);
 
                     var digest = EncryptBody(source, dest, fileKey, header.ContainerId, nonce, DefaultChunkSize, sourceLength, progress, CancellationToken.None);
 
@@ -1238,11 +1238,11 @@ public static class FileLocker
         {
             // Each wrap gets its own random nonce, even though several protectors wrap the same
             // key.
-            var nonce = RandomNumberGenerator.GetBytes(12);
+            var nonce = RandomNumberGenerator.GetBytes(NonceSize);
             var wrapped = new byte[fileKey.Length];
-            var tag = new byte[16];
+            var tag = new byte[TagSize];
 
-            using var gcm = new AesGcm(wrapKey, tagSizeInBytes: 16);
+            using var gcm = new AesGcm(wrapKey, tagSizeInBytes: TagSize);
             gcm.Encrypt(nonce, fileKey, wrapped, tag, WrapAad(containerId, protectorId, kind));
 
             return new ProtectorRecord
@@ -1371,7 +1371,7 @@ public static class FileLocker
         try
         {
             var candidate = new byte[p.Wrapped.Length];
-            using var gcm = new AesGcm(wrapKey, tagSizeInBytes: 16);
+            using var gcm = new AesGcm(wrapKey, tagSizeInBytes: TagSize);
             // The AAD binds the record to its container id, its protector id and its kind. A
             // record copied into another container or given another kind fails here exactly like a
             // wrong secret.
@@ -1415,11 +1415,11 @@ public static class FileLocker
         // The metadata gets a fresh random nonce every time it is sealed, since relocks reseal it
         // under the same key.
         var plain = JsonSerializer.SerializeToUtf8Bytes(meta, ContainerJson.Default.MetadataPayload);
-        var nonce = RandomNumberGenerator.GetBytes(12);
+        var nonce = RandomNumberGenerator.GetBytes(NonceSize);
         var cipher = new byte[plain.Length];
-        var tag = new byte[16];
+        var tag = new byte[TagSize];
 
-        using var gcm = new AesGcm(fileKey, tagSizeInBytes: 16);
+        using var gcm = new AesGcm(fileKey, tagSizeInBytes: TagSize);
         gcm.Encrypt(nonce, plain, cipher, tag, MetaAad(containerId));
 
         return new EncryptedMetadata { Nonce = nonce, Blob = cipher, Tag = tag };
@@ -1430,7 +1430,7 @@ public static class FileLocker
         var plain = new byte[header.Meta.Blob.Length];
         try
         {
-            using var gcm = new AesGcm(fileKey, tagSizeInBytes: 16);
+            using var gcm = new AesGcm(fileKey, tagSizeInBytes: TagSize);
             gcm.Decrypt(header.Meta.Nonce, header.Meta.Blob, header.Meta.Tag, plain, MetaAad(header.ContainerId));
         }
         catch (CryptographicException ex)
@@ -1468,11 +1468,11 @@ public static class FileLocker
 
         var plain = new byte[chunkSize];
         var cipher = new byte[chunkSize];
-        var tag = new byte[16];
+        var tag = new byte[TagSize];
         var lengthBytes = new byte[4];
 
         using var digest = SHA256.Create();
-        using var gcm = new AesGcm(fileKey, tagSizeInBytes: 16);
+        using var gcm = new AesGcm(fileKey, tagSizeInBytes: TagSize);
 
         long written = 0;
         for (long i = 0; i < chunkCount; i++)
@@ -1531,11 +1531,11 @@ public static class FileLocker
 
         var plain = new byte[chunkSize];
         var cipher = new byte[chunkSize];
-        var tag = new byte[16];
+        var tag = new byte[TagSize];
         var lengthBytes = new byte[4];
 
         using var digest = SHA256.Create();
-        using var gcm = new AesGcm(fileKey, tagSizeInBytes: 16);
+        using var gcm = new AesGcm(fileKey, tagSizeInBytes: TagSize);
 
         long written = 0;
         for (long i = 0; i < chunkCount; i++)
@@ -1557,7 +1557,7 @@ public static class FileLocker
 
             // Each stored chunk is a 4-byte LE length, that many ciphertext bytes and a 16-byte
             // tag. A full chunk therefore takes chunkSize + 20 bytes on disk.
-            if (ReadFully(source, plain, length) != length || ReadFully(source, tag, 16) != 16)
+            if (ReadFully(source, plain, length) != length || ReadFully(source, tag, TagSize) != TagSize)
             {
                 throw new CorruptContainerException("The container is truncated.");
             }
@@ -1601,11 +1601,11 @@ public static class FileLocker
     private static byte[] ChunkNonce(byte[] nonceBase, long index)
     {
         // 4-byte random base + 8-byte big-endian counter = the 12-byte GCM nonce.
-        var nonce = new byte[12];
-        nonceBase.AsSpan(0, 4).CopyTo(nonce);
+        var nonce = new byte[NonceSize];
+        nonceBase.AsSpan(0, NonceBaseSize).CopyTo(nonce);
         // The index fills the last 8 bytes, so nonces are unique per chunk for a given base and
         // key.
-        BinaryPrimitives.WriteInt64BigEndian(nonce.AsSpan(4), index);
+        BinaryPrimitives.WriteInt64BigEndian(nonce.AsSpan(NonceBaseSize), index);
         return nonce;
     }
 
@@ -1622,14 +1622,14 @@ public static class FileLocker
         var prefix = "flock-chunk-v1"u8;
         // With the 14-byte prefix this is 14 + 16 + 4 + 8 + 1 = 43 bytes. The id slot is a fixed
         // 16 bytes, so container ids must be exactly 16 bytes long.
-        var aad = new byte[prefix.Length + 16 + 4 + 8 + 1];
+        var aad = new byte[prefix.Length + ContainerIdSize + 4 + 8 + 1];
 
         var offset = 0;
         prefix.CopyTo(aad.AsSpan(offset));
         offset += prefix.Length;
 
         containerId.CopyTo(aad.AsSpan(offset));
-        offset += 16;
+        offset += ContainerIdSize;
 
         BinaryPrimitives.WriteInt32LittleEndian(aad.AsSpan(offset), chunkSize);
         offset += 4;
