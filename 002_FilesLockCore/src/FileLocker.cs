@@ -1529,8 +1529,8 @@ public static class FileLocker
 
         var chunkCount = ChunkCount(totalLength, chunkSize);
 
-        var plain = new byte[chunkSize];
         var cipher = new byte[chunkSize];
+        var plain = new byte[chunkSize];
         var tag = new byte[TagSize];
         var lengthBytes = new byte[4];
 
@@ -1557,7 +1557,7 @@ public static class FileLocker
 
             // Each stored chunk is a 4-byte LE length, that many ciphertext bytes and a 16-byte
             // tag. A full chunk therefore takes chunkSize + 20 bytes on disk.
-            if (ReadFully(source, plain, length) != length || ReadFully(source, tag, TagSize) != TagSize)
+            if (ReadFully(source, cipher, length) != length || ReadFully(source, tag, TagSize) != TagSize)
             {
                 throw new CorruptContainerException("The container is truncated.");
             }
@@ -1568,10 +1568,10 @@ public static class FileLocker
 
             try
             {
-                // In this loop the buffer named plain holds the ciphertext read from disk, and
-                // cipher receives the recovered plaintext. That is why cipher is what gets hashed,
+                // The buffer named cipher holds the ciphertext read from disk, and plain
+                // receives the recovered plaintext. That is why plain is what gets hashed,
                 // written and zeroed below.
-                gcm.Decrypt(nonce, plain.AsSpan(0, length), tag, cipher.AsSpan(0, length), aad);
+                gcm.Decrypt(nonce, cipher.AsSpan(0, length), tag, plain.AsSpan(0, length), aad);
             }
             catch (CryptographicException ex)
             {
@@ -1580,8 +1580,8 @@ public static class FileLocker
 
             // The running digest covers the whole plaintext stream, and callers compare it with
             // the digest recorded in the metadata.
-            digest.TransformBlock(cipher, 0, length, null, 0);
-            dest.Write(cipher, 0, length);
+            digest.TransformBlock(plain, 0, length, null, 0);
+            dest.Write(plain, 0, length);
 
             written += length;
             if (totalLength > 0 && progress is not null)
@@ -1591,7 +1591,7 @@ public static class FileLocker
         }
 
         digest.TransformFinalBlock([], 0, 0);
-        CryptographicOperations.ZeroMemory(cipher);
+        CryptographicOperations.ZeroMemory(plain);
         return digest.Hash!;
     }
 
