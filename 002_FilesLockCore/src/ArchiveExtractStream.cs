@@ -16,7 +16,7 @@ internal sealed class ArchiveExtractStream : Stream
     /// that went through the same GetFullPath normalisation.
     /// </summary>
     private readonly string _root;
-    private ArchiveExtractStream.State _state = ArchiveExtractStream.State.ArchiveHeader;
+    private State _state = State.ArchiveHeader;
     /// <summary>
     /// Counts down in CloseCurrent; the parse reaches Done when it hits zero.
     /// </summary>
@@ -175,8 +175,7 @@ internal sealed class ArchiveExtractStream : Stream
 
     private void CloseCurrent()
     {
-        var handle = _current!;
-        handle.Dispose();
+        _current!.Dispose();
         _current = null;
 
         // A recorded date that cannot be represented is simply not applied; a bit-wrong

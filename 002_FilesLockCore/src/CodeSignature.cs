@@ -30,7 +30,7 @@ public static class CodeSignature
             thumbprint = certificate.Thumbprint;
         }
         catch (Exception error) when (error is System.Security.Cryptography.CryptographicException
-                                      or System.IO.IOException or UnauthorizedAccessException)
+                                      or IOException or UnauthorizedAccessException)
         {
             // Any failure to read a certificate counts as unsigned, and trust verification is not
             // attempted.

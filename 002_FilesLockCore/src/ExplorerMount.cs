@@ -833,7 +833,7 @@ public sealed partial class ExplorerMount : IDisposable {
                 // Bytes go out at _sent, which counts from the start of the file and not from the
                 // requested offset. The whole file is always sent in order, which matches the full
                 // hydration policy set at registration.
-                int hr = ExplorerMount.Transfer(_info, (nint)p, _sent, _filled, 0);
+                int hr = Transfer(_info, (nint)p, _sent, _filled, 0);
                 if (hr < 0) {
                     throw new IOException($"Windows did not take the file (0x{hr:X8}).");
                 }
@@ -859,7 +859,7 @@ public sealed partial class ExplorerMount : IDisposable {
             long sent = Math.Max(_sent, requiredOffset);
             long end = requiredOffset + requiredLength;
             if (end > sent) {
-                ExplorerMount.Fail(_info, sent, end - sent);
+                Fail(_info, sent, end - sent);
             }
         }
 
