@@ -789,7 +789,7 @@ public sealed partial class ExplorerMount : IDisposable {
         /// The buffer is allocated pinned, so the address handed to Transfer stays valid. It holds
         /// plaintext and is cleared on Dispose.
         /// </summary>
-        private readonly byte[] _buffer = GC.AllocateArray<byte>(1 << 20, pinned: true);
+        private readonly byte[] _buffer = GC.AllocateArray<byte>(Piece, pinned: true);
         private int _filled;
         private long _sent;
 

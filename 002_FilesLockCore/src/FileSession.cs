@@ -74,9 +74,9 @@ public sealed class FileSession : IDisposable
 
         string workingName;
         // Example: "report.pdf.flock" gives "report.pdf" in the same folder.
-        if (name.EndsWith(".flock", StringComparison.OrdinalIgnoreCase))
+        if (name.EndsWith(FileLocker.Extension, StringComparison.OrdinalIgnoreCase))
         {
-            workingName = name[..^".flock".Length];
+            workingName = name[..^FileLocker.Extension.Length];
         }
         else if (name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)
             && SelfExtracting.FindPayload(full) is not null)
