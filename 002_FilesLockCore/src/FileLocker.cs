@@ -498,7 +498,7 @@ public static class FileLocker
         // A vault reseal gets both a new body key and a new nonce base. The protectors are
         // untouched because they hold the seal key, not this one.
         var fileKey = RandomNumberGenerator.GetBytes(32);
-        var nonce = RandomNumberGenerator.GetBytes(NonceBaseSize);
+        var nonceBase = RandomNumberGenerator.GetBytes(NonceBaseSize);
 
         var temp = containerPath + ".relock";
         try
@@ -513,7 +513,7 @@ public static class FileLocker
             {
                 dest.Write(new byte[FixedPrefixSize + DefaultHeaderRegion]);
 
-                var digest = EncryptBody(source, dest, fileKey, header.ContainerId, nonce, DefaultChunkSize, sourceLength, progress, CancellationToken.None);
+                var digest = EncryptBody(source, dest, fileKey, header.ContainerId, nonceBase, DefaultChunkSize, sourceLength, progress, CancellationToken.None);
 
                 var meta = new MetadataPayload
                 {
@@ -531,7 +531,7 @@ public static class FileLocker
                     Cipher = CipherName,
                     ContainerId = header.ContainerId,
                     ChunkSize = DefaultChunkSize,
-                    NonceBase = nonce,
+                    NonceBase = nonceBase,
                     Meta = SealMetadata(meta, fileKey, header.ContainerId),
                     Protectors = header.Protectors,
                     Seal = VaultSeal.Wrap(header.Seal.PublicKey, fileKey, header.ContainerId),
@@ -627,7 +627,7 @@ public static class FileLocker
 
             // The file key stays the same on a relock, so a fresh nonce base keeps the new body's
             // chunk nonces from repeating the old body's under that key.
-            var nonce = RandomNumberGenerator.GetBytes(NonceBaseSize);
+            var nonceBase = RandomNumberGenerator.GetBytes(NonceBaseSize);
 
             var temp = containerPath + ".relock";
             try
@@ -657,7 +657,7 @@ public static class FileLocker
 
                     dest.Write(new byte[FixedPrefixSize + DefaultHeaderRegion]);
 
-                    var digest = EncryptBody(source, dest, fileKey, header.ContainerId, nonce, DefaultChunkSize, sourceLength, progress, CancellationToken.None);
+                    var digest = EncryptBody(source, dest, fileKey, header.ContainerId, nonceBase, DefaultChunkSize, sourceLength, progress, CancellationToken.None);
 
                     // The trailer must be in place before VerifyContainerOpens below, which finds
                     // the container inside the temp file through it. It is written after the body
@@ -684,7 +684,7 @@ public static class FileLocker
                         Cipher = CipherName,
                         ContainerId = header.ContainerId,
                         ChunkSize = DefaultChunkSize,
-                        NonceBase = nonce,
+                        NonceBase = nonceBase,
                         Meta = SealMetadata(meta, fileKey, header.ContainerId),
                         Protectors = header.Protectors,
                         Seal = header.Seal is null
