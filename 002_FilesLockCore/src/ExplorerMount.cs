@@ -38,7 +38,7 @@ public sealed partial class ExplorerMount : IDisposable {
     /// This is Windows' FILE_ATTRIBUTE_RECALL_ON_DATA_ACCESS, which System.IO.FileAttributes has no
     /// member for.
     /// </summary>
-    const System.IO.FileAttributes RecallOnDataAccess = (System.IO.FileAttributes)0x400000;
+    const FileAttributes RecallOnDataAccess = (FileAttributes)0x400000;
 
     readonly StoreIndex _index;
     long _key;
@@ -101,7 +101,7 @@ public sealed partial class ExplorerMount : IDisposable {
             Directory.CreateDirectory(folder);
             // The folder is a window onto the vault, not somewhere to keep files: keep it
             // out of the Start search index for the same reason as everything else.
-            File.SetAttributes(folder, File.GetAttributes(folder) | System.IO.FileAttributes.NotContentIndexed);
+            File.SetAttributes(folder, File.GetAttributes(folder) | FileAttributes.NotContentIndexed);
 
             Register(folder, id);
             mount.Connect();
@@ -243,8 +243,8 @@ public sealed partial class ExplorerMount : IDisposable {
                     LastWriteTime = ticks,
                     ChangeTime = ticks,
                     FileAttributes = entry is null
-                        ? (uint)(System.IO.FileAttributes.Directory | System.IO.FileAttributes.NotContentIndexed)
-                        : (uint)System.IO.FileAttributes.NotContentIndexed,
+                        ? (uint)(FileAttributes.Directory | FileAttributes.NotContentIndexed)
+                        : (uint)FileAttributes.NotContentIndexed,
                     FileSize = entry?.Size ?? 0,
                     FileIdentity = ident.AddrOfPinnedObject(),
                     FileIdentityLength = (uint)identity.Length,
@@ -668,9 +668,9 @@ public sealed partial class ExplorerMount : IDisposable {
         // lock or unlock has to find.
     }
 
-    static IEnumerable<(string File, System.IO.FileAttributes Attributes)> FilesIn(string folder) {
+    static IEnumerable<(string File, FileAttributes Attributes)> FilesIn(string folder) {
         foreach (string file in Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories)) {
-            System.IO.FileAttributes attributes;
+            FileAttributes attributes;
             try {
                 // A file whose attributes cannot be read is left out for every caller. It is not
                 // planned, not checked for being held and not shredded on its own.
@@ -685,8 +685,8 @@ public sealed partial class ExplorerMount : IDisposable {
     /// <summary>
     /// Either bit alone marks a file with no local contents.
     /// </summary>
-    static bool IsDehydrated(System.IO.FileAttributes attributes) =>
-        (attributes & (System.IO.FileAttributes.Offline | RecallOnDataAccess)) != 0;
+    static bool IsDehydrated(FileAttributes attributes) =>
+        (attributes & (FileAttributes.Offline | RecallOnDataAccess)) != 0;
 
     static MountIdentity? ReadIdentity(ReadOnlySpan<byte> bytes) {
         if (bytes.Length == 0) {
