@@ -1,7 +1,9 @@
-namespace FilesLock.Core
+using System.Text.Json.Serialization;
+
+namespace FilesLock.Core;
+
+/// <summary>Source-generated JSON metadata for a workspace's saved list.</summary>
+[JsonSerializable(typeof(WorkspaceDocument))]
+internal sealed partial class WorkspaceJson : JsonSerializerContext
 {
-    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::FilesLock.Core.WorkspaceDocument))]
-    internal sealed partial class WorkspaceJson : global::System.Text.Json.Serialization.JsonSerializerContext
-    {
-    }
 }
