@@ -26,15 +26,14 @@ public static class RecoveryCode
 
     public static string Generate()
     {
-        var alphabet = Alphabet;
         // Each of the 30 characters is drawn independently from the cryptographic generator, and
         // repeats are allowed.
-        var chars = RandomNumberGenerator.GetItems<char>(alphabet, Length);
+        var chars = RandomNumberGenerator.GetItems<char>(Alphabet, Length);
         // Capacity 35: 30 characters plus 5 dashes.
         var builder = new StringBuilder(Length + GroupCount - 1);
         for (var i = 0; i < Length; i++)
         {
-            if (i > 0 && i % 5 == 0)
+            if (i > 0 && i % GroupSize == 0)
             {
                 builder.Append('-');
             }
