@@ -125,7 +125,7 @@ public static class SelfExtracting
         {
             using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
             // A valid file needs the 16-byte trailer plus at least 16 bytes before it.
-            if (stream.Length < 16 + 16)
+            if (stream.Length < TrailerSize + 16)
             {
                 return null;
             }
