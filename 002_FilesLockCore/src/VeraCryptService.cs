@@ -90,7 +90,7 @@ public static class VeraCryptService
     }
 
     [System.Runtime.InteropServices.DllImport("kernel32.dll", EntryPoint = "GetShortPathNameW", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
-    private static extern uint GetShortPathNameW(string longPath, System.Text.StringBuilder shortPath, uint buffer);
+    private static extern uint GetShortPathNameW(string longPath, StringBuilder shortPath, uint buffer);
 
     /// <summary>The short (8.3) form of <paramref name="path"/>, or the path itself if it has none or it cannot be obtained.</summary>
     internal static string ShortPath(string path)
@@ -99,7 +99,7 @@ public static class VeraCryptService
         {
             // The buffer length reuses KeyfileSize, so it holds 512 characters. A short form that
             // needs more than that falls back to the long path.
-            var builder = new System.Text.StringBuilder(KeyfileSize);
+            var builder = new StringBuilder(KeyfileSize);
             var written = GetShortPathNameW(path, builder, (uint)builder.Capacity);
 
             // GetShortPathNameW returns 0 on failure and the required size when the buffer is too
@@ -406,7 +406,7 @@ public static class VeraCryptService
     {
         // DriveInfo names look like "C:\", so the first character is the letter. The result only
         // ever ranges over E..Z, which is 'Z' − 'E' + 1 = 22 letters.
-        var taken = System.IO.DriveInfo.GetDrives()
+        var taken = DriveInfo.GetDrives()
             .Select(d => char.ToUpperInvariant(d.Name[0]))
             .ToHashSet();
 
@@ -481,7 +481,7 @@ public static class VeraCryptService
     {
         var drives = new List<DriveCandidate>();
 
-        foreach (var drive in System.IO.DriveInfo.GetDrives())
+        foreach (var drive in DriveInfo.GetDrives())
         {
             // A drive that is not ready throws when its label or sizes are read, so it is dropped
             // first.
@@ -491,12 +491,12 @@ public static class VeraCryptService
             }
 
             // Network, optical and RAM drives are never offered.
-            if (drive.DriveType is not (System.IO.DriveType.Removable or System.IO.DriveType.Fixed))
+            if (drive.DriveType is not (DriveType.Removable or DriveType.Fixed))
             {
                 continue;
             }
 
-            if (drive.DriveType == System.IO.DriveType.Fixed && !includeFixed)
+            if (drive.DriveType == DriveType.Fixed && !includeFixed)
             {
                 continue;
             }
@@ -513,7 +513,7 @@ public static class VeraCryptService
             {
                 label = drive.VolumeLabel;
             }
-            catch (System.IO.IOException)
+            catch (IOException)
             {
                 // A label we could not read is not a reason to pretend the drive is absent.
             }
@@ -525,7 +525,7 @@ public static class VeraCryptService
                 drive.DriveFormat,
                 drive.TotalSize,
                 drive.TotalFreeSpace,
-                drive.DriveType == System.IO.DriveType.Removable));
+                drive.DriveType == DriveType.Removable));
         }
 
         return drives;
