@@ -248,7 +248,7 @@ public static class VeraCryptService
         string volumePath,
         long sizeBytes,
         string password,
-        int backupCodeCount = 8,
+        int backupCodeCount = FileLocker.DefaultBackupCodes,
         CancellationToken cancellationToken = default)
     {
         // Find is checked first so a missing install and a missing wizard give different messages.
