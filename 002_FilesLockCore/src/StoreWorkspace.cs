@@ -100,18 +100,18 @@ public sealed class StoreWorkspace
     /// </remarks>
     public string OpenFile(StoreIndex index, StoreEntry entry, IProgress<double>? progress = null, CancellationToken ct = default)
     {
-        var folder = WorkingFile(entry.Path);
+        var file = WorkingFile(entry.Path);
         // Matched case-insensitively, as Windows paths are, so "A.txt" and "a.txt" share one
         // entry.
         var existing = _document.Items.FirstOrDefault(i => string.Equals(i.VaultPath, entry.Path, StringComparison.OrdinalIgnoreCase));
         // Both must hold: an entry whose file was deleted outside the program is extracted again,
         // and so is a file on disk with no entry.
-        if (existing != null && File.Exists(folder)) return folder;
+        if (existing != null && File.Exists(file)) return file;
 
-        VaultStore.Extract(index, entry, folder, progress, ct);
+        VaultStore.Extract(index, entry, file, progress, ct);
         // Size and time come from the file as written, not from the entry, so they describe the
         // copy on disk.
-        var written = new FileInfo(folder);
+        var written = new FileInfo(file);
         // The old entry is replaced rather than added to, keeping one item per vault path.
         if (existing != null) _document.Items.Remove(existing);
         _document.Items.Add(new WorkingItem
@@ -124,7 +124,7 @@ public sealed class StoreWorkspace
         // Saved after every extraction, so a crash still leaves the copy on the list for All and
         // Discard to find.
         Save();
-        return folder;
+        return file;
     }
 
     /// <summary>Whether any working copy is still on the list.</summary>
