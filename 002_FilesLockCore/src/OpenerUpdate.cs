@@ -34,14 +34,15 @@ public static class OpenerUpdate
 
     internal static bool IsNewer(string candidate, string current, Func<string, Version?> versionOf)
     {
-        var c = versionOf(candidate);
-        var o = versionOf(current);
-        // The return groups as (o != null && c > o) || (o == null && File.Exists(current)).
-        // Candidate 2.0 over current 1.0 gives true.
-        if (c != null)
+        var candidateVersion = versionOf(candidate);
+        var currentVersion = versionOf(current);
+        // The return groups as (currentVersion != null && candidateVersion > currentVersion)
+        // || (currentVersion == null && File.Exists(current)). Candidate 2.0 over current 1.0
+        // gives true.
+        if (candidateVersion != null)
             // A current copy with no recognised version predates versioning, so a versioned
             // candidate replaces it.
-            return o != null && c > o || o == null && File.Exists(current);
+            return currentVersion != null && candidateVersion > currentVersion || currentVersion == null && File.Exists(current);
         // A candidate with no recognised version proves nothing about being newer.
         return false;
     }
@@ -117,27 +118,27 @@ public static class OpenerUpdate
     /// </summary>
     static bool Replace(string current, string newer)
     {
-        var backup = current + ".new";
+        var staged = current + ".new";
         try
         {
             // overwrite clears a stale '.new' left by an earlier attempt that did not remove it.
-            File.Copy(newer, backup, overwrite: true);
+            File.Copy(newer, staged, overwrite: true);
             // A length mismatch catches a truncated copy; the product name check refuses any other
             // executable.
-            if (new FileInfo(backup).Length != new FileInfo(newer).Length
-                || FileVersionInfo.GetVersionInfo(backup).ProductName != "Valrivel Files Lock Unlocker")
+            if (new FileInfo(staged).Length != new FileInfo(newer).Length
+                || FileVersionInfo.GetVersionInfo(staged).ProductName != "Valrivel Files Lock Unlocker")
             {
-                File.Delete(backup);
+                File.Delete(staged);
                 return false;
             }
-            File.Move(backup, current, overwrite: true);
+            File.Move(staged, current, overwrite: true);
             return true;
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
             // A cleanup failure is swallowed so the result stays false; the staged file then waits
             // for a later attempt.
-            try { if (File.Exists(backup)) File.Delete(backup); }
+            try { if (File.Exists(staged)) File.Delete(staged); }
             catch (Exception cleanup) when (cleanup is IOException or UnauthorizedAccessException) { }
             return false;
         }
