@@ -94,9 +94,9 @@ public static class VaultSeal
     {
         // The raw shared secret is only ever used through HKDF and is zeroed once the key is
         // derived.
-        var s = mine.DeriveRawSecretAgreement(theirs);
-        try { return HKDF.DeriveKey(HashAlgorithmName.SHA256, s, 32, containerId, Info); }
-        finally { CryptographicOperations.ZeroMemory(s); }
+        var shared = mine.DeriveRawSecretAgreement(theirs);
+        try { return HKDF.DeriveKey(HashAlgorithmName.SHA256, shared, 32, containerId, Info); }
+        finally { CryptographicOperations.ZeroMemory(shared); }
     }
 
     static byte[] Aad(byte[] containerId)
