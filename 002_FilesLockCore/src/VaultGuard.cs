@@ -229,15 +229,15 @@ public static class VaultGuard
         using var _ = OneWriter(root);
         // Decided once, from the options before the action runs, and used both to lift protection
         // and to put it back.
-        var was = ReadOptions(root).BlockAdding && CanBlockAdding(root);
+        var wasProtected = ReadOptions(root).BlockAdding && CanBlockAdding(root);
         try
         {
-            if (was) Unprotect(root);
+            if (wasProtected) Unprotect(root);
             action();
         }
         finally
         {
-            if (was)
+            if (wasProtected)
             {
                 try
                 {
