@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Media;
 using FilesLock.Wpf.Infrastructure;
 
 namespace FilesLock.Wpf;

@@ -1,5 +1,3 @@
-using FilesLock.Core;
-
 namespace FilesLock.Wpf.Infrastructure;
 
 /// <summary>
