@@ -22,7 +22,7 @@ public partial class KeyCells : UserControl {
     private readonly List<Border> _boxes = new();
     private readonly List<TextBlock> _glyphs = new();
 
-    public event System.Action? Changed;
+    public event Action? Changed;
 
     public KeyCells() {
         InitializeComponent();

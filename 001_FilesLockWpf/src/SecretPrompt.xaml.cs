@@ -10,7 +10,7 @@ public partial class SecretPrompt
 {
     private SecretPrompt(string prompt, string title)
     {
-        this.InitializeComponent();
+        InitializeComponent();
         FlowDirection = Loc.Direction;
         Title = title;
         Prompt.Text = prompt;

@@ -328,7 +328,7 @@ public static class Sessions
     /// A session that has come to rest — routed through the same commit the app already has,
     /// and marked while it goes
     /// </summary>
-    private static async System.Threading.Tasks.Task AutoLock(OpenSession session)
+    private static async Task AutoLock(OpenSession session)
     {
         // Set before the await, so ticks during the work skip it and CommitAll reports it as
         // locking.
@@ -337,7 +337,7 @@ public static class Sessions
         {
             // OFF the UI thread — this can be hashing or removing half a drive, and the app
             // must not freeze for it.
-            await System.Threading.Tasks.Task.Run(() => CommitWork(session, null));
+            await Task.Run(() => CommitWork(session, null));
             // This runs after the await on the dispatcher context the timer tick started from, so
             // the list is changed there.
             Settle(session);
