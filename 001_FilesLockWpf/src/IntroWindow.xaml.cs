@@ -269,11 +269,11 @@ public partial class IntroWindow : Window
             _iconG.Children.Add(_rings[i]);
         }
 
-        GeometryGroup _keyWindow = new GeometryGroup { Transform = _keyTurn };
-        _keyWindow.Children.Add(_keyHole);
-        _keyWindow.Children.Add(_keySlot);
+        var keyWindow = new GeometryGroup { Transform = _keyTurn };
+        keyWindow.Children.Add(_keyHole);
+        keyWindow.Children.Add(_keySlot);
         _masked.Clip = new CombinedGeometry(GeometryCombineMode.Exclude,
-            new RectangleGeometry(new Rect(-300, -400, 900, 1000)), _keyWindow);
+            new RectangleGeometry(new Rect(-300, -400, 900, 1000)), keyWindow);
         _iconG.Children.Add(_masked);
 
         _sqG.RenderTransform = _squash;
@@ -291,11 +291,10 @@ public partial class IntroWindow : Window
         {
             _sheetGeometry[i] = new RectangleGeometry(new Rect(0, 0, 150, 118), 14, 14);
             _sheetTurn[i] = new RotateTransform();
-            int sheetI = i;
             // The stroke is added before the fill, so the fill hides its inner half. The outer
             // half shows as a background-coloured gap between overlapping sheets.
-            _sheetStroke[i] = new Path { Data = _sheetGeometry[i], Stroke = cut, StrokeThickness = 6, RenderTransform = _sheetTurn[sheetI] };
-            _sheetFill[i] = new Path { Data = _sheetGeometry[i], Fill = onAccent, RenderTransform = _sheetTurn[sheetI] };
+            _sheetStroke[i] = new Path { Data = _sheetGeometry[i], Stroke = cut, StrokeThickness = 6, RenderTransform = _sheetTurn[i] };
+            _sheetFill[i] = new Path { Data = _sheetGeometry[i], Fill = onAccent, RenderTransform = _sheetTurn[i] };
             _sheetG.Children.Add(_sheetStroke[i]);
             _sheetG.Children.Add(_sheetFill[i]);
         }
@@ -454,13 +453,13 @@ public partial class IntroWindow : Window
         double overshootEnd2 = lockAt + 1;
         // Before overshootEnd the factor is exactly 1. From there it starts at .95 and springs
         // back.
-        double qE = T < overshootEnd ? 1 : Value(.95, 1, overshootEnd, overshootEnd + .4, Pop);
-        double dot = (T < overshootEnd2 ? 1 : Value(.97, 1, overshootEnd2, overshootEnd2 + .35, Pop)) * qE;
+        double firstDip = T < overshootEnd ? 1 : Value(.95, 1, overshootEnd, overshootEnd + .4, Pop);
+        double squeeze = (T < overshootEnd2 ? 1 : Value(.97, 1, overshootEnd2, overshootEnd2 + .35, Pop)) * firstDip;
         _sqG.Opacity = open > 0 ? 1 : 0;
-        // Trades width for height: a dot of 0.95 gives 1.05 × 0.95. dot multiplies both overshoot
-        // dips, so they can stack.
-        _squash.ScaleX = 2 - dot;
-        _squash.ScaleY = dot;
+        // Trades width for height: a squeeze of 0.95 gives 1.05 × 0.95. squeeze multiplies both
+        // overshoot dips, so they can stack.
+        _squash.ScaleX = 2 - squeeze;
+        _squash.ScaleY = squeeze;
         _pop.ScaleX = _pop.ScaleY = 0.9 + 0.1 * open;
         _tab.Angle = cast * .25;
         // Clamped because open overshoots past 1 under Pop.
@@ -499,7 +498,7 @@ public partial class IntroWindow : Window
         // 1.5.
         double ready = sealDraw * Value(1, 0, lockAt + 1.1, lockAt + 1.5);
         double rise = Value(0, 1, lockAt + .35, lockAt + .6, Pop);
-        double open2 = Value(0, 90, lockAt + .6, lockAt + 1, Pop);
+        double keyTurn = Value(0, 90, lockAt + .6, lockAt + 1, Pop);
         double bodySq = Value(22, 0, lockAt + 1.05, lockAt + 1.3, Draw);
         // While p is 0 the start value follows rise, so the hole radius tracks 10 × rise until
         // lockAt + 1.05, then springs to 16.
@@ -527,7 +526,7 @@ public partial class IntroWindow : Window
         else _sealStroke.Opacity = 0;
 
         // ---- keyhole window --------------------------------------------------
-        _keyTurn.Angle = open2;
+        _keyTurn.Angle = keyTurn;
         _keyHole.RadiusX = _keyHole.RadiusY = Math.Max(0, respring);
         double slotH = bodySq > .5 && rise > 0 ? bodySq * rise + 6 : 0;
         // Rect.Empty drops the slot from the cut-out altogether.
