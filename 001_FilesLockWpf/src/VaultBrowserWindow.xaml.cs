@@ -137,11 +137,11 @@ public partial class VaultBrowserWindow : Window
         {
             var path = Join(_folder, name);
             // The trailing "/" keeps folder "doc" from matching an open "docs/x.txt".
-            var holds_open = open.Any(p => p.StartsWith(path + "/", StringComparison.OrdinalIgnoreCase));
+            var holdsOpen = open.Any(p => p.StartsWith(path + "/", StringComparison.OrdinalIgnoreCase));
             rows.Add(new Row(name, path, true, null,
                 Size(sizes.GetValueOrDefault(name)),
                 "",
-                holds_open ? Loc.T("browser.stateOpen") : ""));
+                holdsOpen ? Loc.T("browser.stateOpen") : ""));
         }
         foreach (var f in files)
             rows.Add(new Row(f.Name, f.Path, false, f,
