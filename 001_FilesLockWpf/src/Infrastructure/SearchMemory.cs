@@ -20,8 +20,8 @@ internal static class SearchMemory
     /// <summary>Where the memory lives — under the roaming app folder.</summary>
     private static string FilePath =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            appSettingsFolderName, "search-timings.json");
-    private const string appSettingsFolderName = "FilesLock";
+            AppFolderName, "search-timings.json");
+    private const string AppFolderName = "FilesLock";
 
     /// <summary>What the app remembers from past searches — empty when there has been none.</summary>
     public static ScanMemory Load()
