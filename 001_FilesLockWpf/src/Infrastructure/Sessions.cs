@@ -368,11 +368,11 @@ public static class Sessions
         if (_timer is not null) return;
 
         _timer = new DispatcherTimer { Interval = Beat };
-        _timer.Tick += (_, _) => Beat_Elapsed();
+        _timer.Tick += (_, _) => OnBeat();
         _timer.Start();
     }
 
-    private static void Beat_Elapsed()
+    private static void OnBeat()
     {
         // Prune first, so dropping the last gone session also stops the timer on this tick.
         Prune();
