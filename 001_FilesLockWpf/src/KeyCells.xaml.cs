@@ -1,5 +1,3 @@
-using System;
-using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -24,7 +22,7 @@ public partial class KeyCells : UserControl {
     private readonly List<Border> _boxes = new();
     private readonly List<TextBlock> _glyphs = new();
 
-    public event System.Action? Changed;
+    public event Action? Changed;
 
     public KeyCells() {
         InitializeComponent();
