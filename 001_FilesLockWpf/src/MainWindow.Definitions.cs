@@ -1,12 +1,5 @@
-using System;
-using System.ComponentModel;
-using System.IO.Pipes;
 using System.Net.Http;
 using System.Windows;
-using System.Windows.Media.Animation;
-using System.Windows.Threading;
-using FilesLock.Core;
-using FilesLock.Licensing;
 using FilesLock.Wpf.Infrastructure;
 
 namespace FilesLock.Wpf;

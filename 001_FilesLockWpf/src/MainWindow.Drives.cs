@@ -1,12 +1,5 @@
-using System;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
-using Microsoft.Win32;
 using FilesLock.Core;
-using Path = System.IO.Path;
 using FilesLock.Wpf.Infrastructure;
 
 namespace FilesLock.Wpf;

@@ -1,14 +1,8 @@
-using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using FilesLock.Core;
-using FilesLock.Licensing;
 using FilesLock.Wpf.Infrastructure;
 using Microsoft.Win32;
 

@@ -1,12 +1,7 @@
-using System;
 using System.IO;
-using System.Linq;
 using System.Reflection;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using FilesLock.Core;
 using FilesLock.Licensing;
 using FilesLock.Wpf.Infrastructure;

@@ -1,13 +1,7 @@
-using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
-using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Input;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using FilesLock.Core;
 using FilesLock.Wpf.Infrastructure;
 namespace FilesLock.Wpf;

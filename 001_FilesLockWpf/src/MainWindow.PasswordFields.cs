@@ -1,12 +1,5 @@
-using System.IO;
-using System.IO.Compression;
-using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
-using Microsoft.Win32;
-using FilesLock.Core;
-using FilesLock.Licensing;
-using Path = System.IO.Path;
 using FilesLock.Wpf.Infrastructure;
 
 namespace FilesLock.Wpf;

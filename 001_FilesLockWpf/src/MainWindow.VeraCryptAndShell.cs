@@ -1,13 +1,8 @@
-using System;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Compression;
-using System.Linq;
 using System.Windows;
-using System.Windows.Controls;
 using Microsoft.Win32;
 using FilesLock.Core;
-using FilesLock.Licensing;
 using FilesLock.Wpf.Infrastructure;
 using Path = System.IO.Path;
 

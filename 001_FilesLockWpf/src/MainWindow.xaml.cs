@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using FilesLock.Core;
-using FilesLock.Licensing;
 using FilesLock.Wpf.Infrastructure;
 using Microsoft.Win32;
 
