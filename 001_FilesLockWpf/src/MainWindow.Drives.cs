@@ -21,10 +21,10 @@ public partial class MainWindow
 
         // A non-null result is a text key saying why this drive is refused. The drive list is
         // refreshed before returning.
-        var dummy = VeraCryptService.IsRefusedForLocking(root);
-        if (dummy is not null)
+        var refusal = VeraCryptService.IsRefusedForLocking(root);
+        if (refusal is not null)
         {
-            Warn(Loc.T(dummy, DescribeDrive(drive)));
+            Warn(Loc.T(refusal, DescribeDrive(drive)));
             RefreshDrives();
             return;
         }
@@ -232,12 +232,12 @@ public partial class MainWindow
             Say(Loc.T("explorer.openElsewhere", name), "Muted");
             return true;
         }
-        var left2 = ExplorerMount.Leftover(root);
-        if (left2 is not null)
+        var leftover = ExplorerMount.Leftover(root);
+        if (leftover is not null)
         {
             // A non-null result is the exception that kept the leftover from locking back.
             // Mounting is then skipped.
-            var stuck = await Offload("browser.lockingBack", progress => ExplorerMount.LockBack(left2, progress));
+            var stuck = await Offload("browser.lockingBack", progress => ExplorerMount.LockBack(leftover, progress));
             Sessions.Prune();
             if (stuck is not null) { Warn(ErrorText.For(stuck)); index.Dispose(); return true; }
         }

@@ -137,9 +137,9 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// <para>Rows get tighter as there are more of them: padding, name size and list height shrink, and the badge is the last thing they shed.</para>
+    /// <para>Rows get tighter as there are more of them: padding, name size and button width shrink, and the badge is the last thing they shed.</para>
     /// </summary>
-    private static (Thickness padding, double nameSize, double listHeight, Visibility badge) RowSize(int count) =>
+    private static (Thickness padding, double nameSize, double buttonWidth, Visibility badge) RowSize(int count) =>
         count <= 3 ? (new Thickness(14, 12, 14, 12), 13, 96, Visibility.Visible)
         : count <= 6 ? (new Thickness(12, 8, 12, 8), 12.5, 84, Visibility.Visible)
         : (new Thickness(10, 6, 10, 6), 12, 76, Visibility.Collapsed);
@@ -158,7 +158,7 @@ public partial class MainWindow
         var size = RowSize(sessions.Count);
         var rows = sessions.Select(session =>
             new OpenRow(session, session.DisplayName, DescribeSession(session),
-                size.padding, size.nameSize, size.listHeight,
+                size.padding, size.nameSize, size.buttonWidth,
                 session.WarnedAt != null || session.WasLeftOpen || session.IsVault
                     || !session.IsReachable || session.AutoLockProblem != null ? Visibility.Visible : size.badge,
                 PrimaryAction(session))).ToList();

@@ -153,19 +153,19 @@ public partial class MainWindow : Window
             ShowDrive(char.ToUpperInvariant(drive[0]));
             return;
         }
-        var locked = paths.Where(p => File.Exists(p) || Directory.Exists(p)).ToList();
-        if (locked.Count == 0)
+        var toLock = paths.Where(p => File.Exists(p) || Directory.Exists(p)).ToList();
+        if (toLock.Count == 0)
         {
             return;
         }
         // Adds across separate drags onto what's already staged: for
         // gathering files spread across folders. More than one item
         // switches to Files mode.
-        foreach (var path in locked.Where(path => !_sources.Contains(path)))
+        foreach (var path in toLock.Where(path => !_sources.Contains(path)))
         {
             _sources.Add(path);
         }
-        // At least one source is staged by this point, because locked is non-empty and each new
+        // At least one source is staged by this point, because toLock is non-empty and each new
         // path was added. This makes _sources[0] valid.
         _sourceKind = _sources.Count > 1 ? SourceKind.Files
             : Directory.Exists(_sources[0]) ? SourceKind.Folder : SourceKind.File;
@@ -175,7 +175,7 @@ public partial class MainWindow : Window
         NavLock.IsChecked = true;
         RefreshSourceText();
         LockPassword.Focus();
-        Say(Loc.T("status.loaded", Path.GetFileName(locked[0])), "Muted");
+        Say(Loc.T("status.loaded", Path.GetFileName(toLock[0])), "Muted");
     }
 
     /// <summary>
@@ -329,9 +329,8 @@ public partial class MainWindow : Window
         }
         // The token's header says whether it holds a folder or a file.
         var holds = await Run<object>("status.unlocking", _ => FileLocker.HoldsFolder(containerPath, secret));
-        if (holds is bool b)
+        if (holds is bool isFolder)
         {
-            var isFolder = b;
             try
             {
                 // Adopt what an earlier crash left behind: keys and live edits survive.

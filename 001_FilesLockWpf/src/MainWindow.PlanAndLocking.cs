@@ -245,11 +245,10 @@ public partial class MainWindow
         // leaves the user's files where they were.
         if (bundleIsFolder)
         {
-            string? opener2 = FindOpener();
-            if (opener2 is null) { Warn(Loc.T("vault.noOpener")); return; }
-            if (!OpenerIsSafeToShip(opener2)) { return; }
+            opener = FindOpener();
+            if (opener is null) { Warn(Loc.T("vault.noOpener")); return; }
+            if (!OpenerIsSafeToShip(opener)) { return; }
             // Already checked and accepted: the vault below is not asked about it a second time.
-            opener = opener2;
 
             string? gathered = GatherIntoFolder(sources);
             if (gathered is null) { return; }
