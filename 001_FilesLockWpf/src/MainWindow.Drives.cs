@@ -63,7 +63,7 @@ public partial class MainWindow
         var options = new VaultOptions(DriveOpenOnComputer.IsChecked == true ? OpenPlace.OnComputer : OpenPlace.OnDrive,
             DriveBlockAdding.IsChecked == true && DriveBlockAdding.IsEnabled, "");
         // Asks CreateStore for 8 backup codes.
-        var locked = await LockIntoStore(root, secret, 8, opener, openerName, options, lockNow: true,
+        var locked = await LockIntoStore(root, secret, FileLocker.DefaultBackupCodes, opener, openerName, options, lockNow: true,
             name: FolderVault.NameFor(root));
         DrivePassword.Clear();
         DriveConfirm.Clear();

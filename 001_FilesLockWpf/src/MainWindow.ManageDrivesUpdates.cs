@@ -50,7 +50,7 @@ public partial class MainWindow
 
         var path = ManagePath.Text;
         var codes = await Run("status.updating",
-            _ => AsVaultWriter(path, () => FileLocker.RegenerateBackupCodes(path, secret, 8)));
+            _ => AsVaultWriter(path, () => FileLocker.RegenerateBackupCodes(path, secret, FileLocker.DefaultBackupCodes)));
         // A null result means nothing was regenerated, so no success is announced and no codes are
         // shown.
         if (codes is null) return;
@@ -79,7 +79,7 @@ public partial class MainWindow
         // The recovery code unlocks the container and the new password replaces the old one. The
         // codes returned are the only ones shown to the user.
         var newCodes = await Run("status.updating",
-            _ => AsVaultWriter(path, () => FileLocker.ResetAccess(path, recovery, fresh, 8)));
+            _ => AsVaultWriter(path, () => FileLocker.ResetAccess(path, recovery, fresh, FileLocker.DefaultBackupCodes)));
         if (newCodes is null) return;
         Say(Loc.T("manage.recovered"), "Success");
         new BackupCodesWindow(newCodes, Path.GetFileName(path)) { Owner = this }.ShowDialog();

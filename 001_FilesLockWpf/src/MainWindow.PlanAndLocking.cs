@@ -205,8 +205,8 @@ public partial class MainWindow
         // TrimEnd stops a folder path with a trailing separator, such as "C:\Docs\", from becoming
         // "C:\Docs\.flock"; it becomes "C:\Docs.flock".
         string target = isBundle
-            ? Path.Combine(Path.GetDirectoryName(_sources[0])!, "Locked files.flock")
-            : _sources[0].TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + ".flock";
+            ? Path.Combine(Path.GetDirectoryName(_sources[0])!, "Locked files" + FileLocker.Extension)
+            : _sources[0].TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + FileLocker.Extension;
 
         // A self-opening lock ends as the ".exe" beside the target, so that one is replaced too.
         if ((File.Exists(target) || LockSelfOpen.IsChecked == true && File.Exists(Path.ChangeExtension(target, SelfExtracting.Extension)))
@@ -232,7 +232,7 @@ public partial class MainWindow
         }
 
         // Eight codes when no count is selected.
-        int count = (int?)LockCodeCount.SelectedItem ?? 8;
+        int count = (int?)LockCodeCount.SelectedItem ?? FileLocker.DefaultBackupCodes;
         // A copy, because _sources is cleared before the later steps, which still need these paths
         // to close the vault, name the item and match its opener.
         var sources = _sources.ToList();
@@ -489,7 +489,7 @@ public partial class MainWindow
         try
         {
             // For example, "report.flock" becomes "report.exe" in the same folder.
-            string output = Path.ChangeExtension(containerPath, ".exe");
+            string output = Path.ChangeExtension(containerPath, SelfExtracting.Extension);
             SelfExtracting.Create(opener, containerPath, output, true);
             // The loose container is deleted only after Create has returned. If Create throws, the
             // container is still there and its path is kept.

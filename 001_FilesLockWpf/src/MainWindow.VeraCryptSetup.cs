@@ -38,7 +38,7 @@ public partial class MainWindow : Window
             return;
 
         var codes = await Run ("vault.creating", _ =>
-            VeraCryptService.CreateVault(path, size.Value, password, (int?)LockCodeCount.SelectedItem ?? 8, default));
+            VeraCryptService.CreateVault(path, size.Value, password, (int?)LockCodeCount.SelectedItem ?? FileLocker.DefaultBackupCodes, default));
         if (codes is null)
             return;
 

@@ -39,7 +39,7 @@ public partial class MainWindow : Window
         OfferFreshOpener();
         foreach (var n in CodeChoices) LockCodeCount.Items.Add(n);
         // This selects something only if CodeChoices contains the int 8.
-        LockCodeCount.SelectedItem = 8;
+        LockCodeCount.SelectedItem = FileLocker.DefaultBackupCodes;
         Drop += OnDrop;
         DragOver += OnDragOver;
 
