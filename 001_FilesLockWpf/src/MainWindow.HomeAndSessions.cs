@@ -641,8 +641,8 @@ public partial class MainWindow
                 ManageList.Items.Add(new
                 {
                     Way = protector.Label
-                          ?? Loc.T(protector.Kind == Core.ProtectorKind.Password ? "manage.kind.password" : "manage.kind.code"),
-                    Kind = Loc.T(protector.Kind == Core.ProtectorKind.Password ? "manage.kind.password" : "manage.kind.code"),
+                          ?? Loc.T(protector.Kind == ProtectorKind.Password ? "manage.kind.password" : "manage.kind.code"),
+                    Kind = Loc.T(protector.Kind == ProtectorKind.Password ? "manage.kind.password" : "manage.kind.code"),
                     Added = protector.CreatedUtc.LocalDateTime.ToString("yyyy-MM-dd HH:mm"),
                 });
             }

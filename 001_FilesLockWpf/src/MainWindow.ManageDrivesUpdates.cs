@@ -331,14 +331,14 @@ public partial class MainWindow
     {
         // The flag makes OnAutoUpdateChanged ignore the change raised by this programmatic set.
         _settingUpdateBox = true;                                        // plus a guard on the handler
-        AutoUpdateCheck.IsChecked = ((App)System.Windows.Application.Current).Settings.AutoUpdateCheck;
+        AutoUpdateCheck.IsChecked = ((App)Application.Current).Settings.AutoUpdateCheck;
         _settingUpdateBox = false;
     }
 
     private void OnAutoUpdateChanged(object sender, RoutedEventArgs e)
     {
         if (_settingUpdateBox) return;                                   // don't re-save what code just read
-        var settings = ((App)System.Windows.Application.Current).Settings;
+        var settings = ((App)Application.Current).Settings;
         settings.AutoUpdateCheck = AutoUpdateCheck.IsChecked == true;
         settings.Save();
     }
@@ -346,7 +346,7 @@ public partial class MainWindow
     // The button: ask now, whatever today's date says.
     private async void OnCheckUpdates(object sender, RoutedEventArgs e)
     {
-        var settings = ((App)System.Windows.Application.Current).Settings;
+        var settings = ((App)Application.Current).Settings;
         Say(Loc.T("update.checking"), "Muted");
         var decision = await Updates.CheckAsync(settings);
         // The decision is stored before anything is offered, so a required update is remembered
@@ -369,7 +369,7 @@ public partial class MainWindow
     // The once-a-day startup check. Quiet on a failure — it can be retried tomorrow.
     public async void MaybeCheckForUpdates()
     {
-        var settings = ((App)System.Windows.Application.Current).Settings;
+        var settings = ((App)Application.Current).Settings;
         // A standing requirement is warned about on every launch, before and regardless of the
         // once-a-day gate.
         if (settings.RequiredUpdateSequence > Updates.ThisBuild)

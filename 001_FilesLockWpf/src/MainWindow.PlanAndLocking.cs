@@ -409,7 +409,7 @@ public partial class MainWindow
 
     // Puts a whole bundle in one new folder beside it, so it can be locked as
     // one vault.
-    private string? GatherIntoFolder(System.Collections.Generic.IReadOnlyList<string> sources)
+    private string? GatherIntoFolder(IReadOnlyList<string> sources)
     {
         string parent = Path.GetDirectoryName(
             sources[0].TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar))!;
@@ -424,7 +424,7 @@ public partial class MainWindow
         }
 
         // What was moved, so a refusal part-way can be put back.
-        var moved = new System.Collections.Generic.List<(string From, string To)>();
+        var moved = new List<(string From, string To)>();
         try
         {
             Directory.CreateDirectory(holder);
@@ -451,7 +451,7 @@ public partial class MainWindow
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             // Undo, not leave: everything goes back where it was.
-            foreach (var (from, to) in ((System.Collections.Generic.IEnumerable<(string, string)>)moved).Reverse())
+            foreach (var (from, to) in ((IEnumerable<(string, string)>)moved).Reverse())
             {
                 try
                 {
@@ -655,7 +655,7 @@ public partial class MainWindow
         }
 
         UnlockResult? result = await Run("status.unlocking", progress =>
-            FileLocker.UnlockFile(container, (string?)null, secret, false, true, progress));
+            FileLocker.UnlockFile(container, null, secret, false, true, progress));
         if (result is null) { return; }
 
         // Cleared only after success, so a failed attempt leaves the entry in place to correct.

@@ -18,7 +18,7 @@ public partial class MainWindow : Window
 
     private async void OnCreateVault (object sender, RoutedEventArgs e)
     {
-        var path = this.VaultNewPath.Text.Trim();
+        var path = VaultNewPath.Text.Trim();
         // A blank or whitespace-only path does nothing; the list pattern matches only the empty
         // string left after Trim.
         if (path is [])
@@ -28,7 +28,7 @@ public partial class MainWindow : Window
         if (size is null)
             return;
 
-        var password = this.VaultPassword.Password;
+        var password = VaultPassword.Password;
 
         // Checked before asking, so the prompt can warn that an existing file will be overwritten.
         var overwrite = File.Exists(path);
