@@ -123,14 +123,14 @@ public partial class MainWindow : Window
             {
                 Task.Run(() =>
                 {
-                    var sealed_ = VaultOpener.SealOpenNow(root);   // unbounded: the pull waits on it
+                    var sealedNow = VaultOpener.SealOpenNow(root);   // unbounded: the pull waits on it
                     // The seal runs on a pool thread, so the drive list and status line are
                     // updated back on the UI thread.
                     Dispatcher.BeginInvoke(() =>
                     {
                         RefreshDrives();
-                        Say(Loc.T(sealed_.Count > 0 ? "drive.sealedBeforeRemoval" : "drive.sealFailed", root),
-                            sealed_.Count > 0 ? "Success" : "Danger");
+                        Say(Loc.T(sealedNow.Count > 0 ? "drive.sealedBeforeRemoval" : "drive.sealFailed", root),
+                            sealedNow.Count > 0 ? "Success" : "Danger");
                     });
                 });
                 // This shows at once, before the seal has finished; the outcome replaces it later.
