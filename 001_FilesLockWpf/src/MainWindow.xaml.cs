@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using FilesLock.Core;
-using FilesLock.Licensing;
 using FilesLock.Wpf.Infrastructure;
 using Microsoft.Win32;
 
@@ -40,7 +39,7 @@ public partial class MainWindow : Window
         OfferFreshOpener();
         foreach (var n in CodeChoices) LockCodeCount.Items.Add(n);
         // This selects something only if CodeChoices contains the int 8.
-        LockCodeCount.SelectedItem = 8;
+        LockCodeCount.SelectedItem = FileLocker.DefaultBackupCodes;
         Drop += OnDrop;
         DragOver += OnDragOver;
 
@@ -124,14 +123,14 @@ public partial class MainWindow : Window
             {
                 Task.Run(() =>
                 {
-                    var sealed_ = VaultOpener.SealOpenNow(root);   // unbounded: the pull waits on it
+                    var sealedNow = VaultOpener.SealOpenNow(root);   // unbounded: the pull waits on it
                     // The seal runs on a pool thread, so the drive list and status line are
                     // updated back on the UI thread.
                     Dispatcher.BeginInvoke(() =>
                     {
                         RefreshDrives();
-                        Say(Loc.T(sealed_.Count > 0 ? "drive.sealedBeforeRemoval" : "drive.sealFailed", root),
-                            sealed_.Count > 0 ? "Success" : "Danger");
+                        Say(Loc.T(sealedNow.Count > 0 ? "drive.sealedBeforeRemoval" : "drive.sealFailed", root),
+                            sealedNow.Count > 0 ? "Success" : "Danger");
                     });
                 });
                 // This shows at once, before the seal has finished; the outcome replaces it later.

@@ -1,8 +1,6 @@
-using System;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
-using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using FilesLock.Core;
@@ -207,8 +205,8 @@ public partial class MainWindow
         // TrimEnd stops a folder path with a trailing separator, such as "C:\Docs\", from becoming
         // "C:\Docs\.flock"; it becomes "C:\Docs.flock".
         string target = isBundle
-            ? Path.Combine(Path.GetDirectoryName(_sources[0])!, "Locked files.flock")
-            : _sources[0].TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + ".flock";
+            ? Path.Combine(Path.GetDirectoryName(_sources[0])!, "Locked files" + FileLocker.Extension)
+            : _sources[0].TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + FileLocker.Extension;
 
         // A self-opening lock ends as the ".exe" beside the target, so that one is replaced too.
         if ((File.Exists(target) || LockSelfOpen.IsChecked == true && File.Exists(Path.ChangeExtension(target, SelfExtracting.Extension)))
@@ -234,7 +232,7 @@ public partial class MainWindow
         }
 
         // Eight codes when no count is selected.
-        int count = (int?)LockCodeCount.SelectedItem ?? 8;
+        int count = (int?)LockCodeCount.SelectedItem ?? FileLocker.DefaultBackupCodes;
         // A copy, because _sources is cleared before the later steps, which still need these paths
         // to close the vault, name the item and match its opener.
         var sources = _sources.ToList();
@@ -247,11 +245,10 @@ public partial class MainWindow
         // leaves the user's files where they were.
         if (bundleIsFolder)
         {
-            string? opener2 = FindOpener();
-            if (opener2 is null) { Warn(Loc.T("vault.noOpener")); return; }
-            if (!OpenerIsSafeToShip(opener2)) { return; }
+            opener = FindOpener();
+            if (opener is null) { Warn(Loc.T("vault.noOpener")); return; }
+            if (!OpenerIsSafeToShip(opener)) { return; }
             // Already checked and accepted: the vault below is not asked about it a second time.
-            opener = opener2;
 
             string? gathered = GatherIntoFolder(sources);
             if (gathered is null) { return; }
@@ -412,7 +409,7 @@ public partial class MainWindow
 
     // Puts a whole bundle in one new folder beside it, so it can be locked as
     // one vault.
-    private string? GatherIntoFolder(System.Collections.Generic.IReadOnlyList<string> sources)
+    private string? GatherIntoFolder(IReadOnlyList<string> sources)
     {
         string parent = Path.GetDirectoryName(
             sources[0].TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar))!;
@@ -427,7 +424,7 @@ public partial class MainWindow
         }
 
         // What was moved, so a refusal part-way can be put back.
-        var moved = new System.Collections.Generic.List<(string From, string To)>();
+        var moved = new List<(string From, string To)>();
         try
         {
             Directory.CreateDirectory(holder);
@@ -454,7 +451,7 @@ public partial class MainWindow
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             // Undo, not leave: everything goes back where it was.
-            foreach (var (from, to) in ((System.Collections.Generic.IEnumerable<(string, string)>)moved).Reverse())
+            foreach (var (from, to) in ((IEnumerable<(string, string)>)moved).Reverse())
             {
                 try
                 {
@@ -492,7 +489,7 @@ public partial class MainWindow
         try
         {
             // For example, "report.flock" becomes "report.exe" in the same folder.
-            string output = Path.ChangeExtension(containerPath, ".exe");
+            string output = Path.ChangeExtension(containerPath, SelfExtracting.Extension);
             SelfExtracting.Create(opener, containerPath, output, true);
             // The loose container is deleted only after Create has returned. If Create throws, the
             // container is still there and its path is kept.
@@ -658,7 +655,7 @@ public partial class MainWindow
         }
 
         UnlockResult? result = await Run("status.unlocking", progress =>
-            FileLocker.UnlockFile(container, (string?)null, secret, false, true, progress));
+            FileLocker.UnlockFile(container, null, secret, false, true, progress));
         if (result is null) { return; }
 
         // Cleared only after success, so a failed attempt leaves the entry in place to correct.

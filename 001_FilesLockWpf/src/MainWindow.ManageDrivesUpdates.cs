@@ -1,12 +1,7 @@
-using System;
 using System.IO;
-using System.Linq;
 using System.Reflection;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using FilesLock.Core;
 using FilesLock.Licensing;
 using FilesLock.Wpf.Infrastructure;
@@ -55,7 +50,7 @@ public partial class MainWindow
 
         var path = ManagePath.Text;
         var codes = await Run("status.updating",
-            _ => AsVaultWriter(path, () => FileLocker.RegenerateBackupCodes(path, secret, 8)));
+            _ => AsVaultWriter(path, () => FileLocker.RegenerateBackupCodes(path, secret, FileLocker.DefaultBackupCodes)));
         // A null result means nothing was regenerated, so no success is announced and no codes are
         // shown.
         if (codes is null) return;
@@ -84,7 +79,7 @@ public partial class MainWindow
         // The recovery code unlocks the container and the new password replaces the old one. The
         // codes returned are the only ones shown to the user.
         var newCodes = await Run("status.updating",
-            _ => AsVaultWriter(path, () => FileLocker.ResetAccess(path, recovery, fresh, 8)));
+            _ => AsVaultWriter(path, () => FileLocker.ResetAccess(path, recovery, fresh, FileLocker.DefaultBackupCodes)));
         if (newCodes is null) return;
         Say(Loc.T("manage.recovered"), "Success");
         new BackupCodesWindow(newCodes, Path.GetFileName(path)) { Owner = this }.ShowDialog();
@@ -336,14 +331,14 @@ public partial class MainWindow
     {
         // The flag makes OnAutoUpdateChanged ignore the change raised by this programmatic set.
         _settingUpdateBox = true;                                        // plus a guard on the handler
-        AutoUpdateCheck.IsChecked = ((App)System.Windows.Application.Current).Settings.AutoUpdateCheck;
+        AutoUpdateCheck.IsChecked = ((App)Application.Current).Settings.AutoUpdateCheck;
         _settingUpdateBox = false;
     }
 
     private void OnAutoUpdateChanged(object sender, RoutedEventArgs e)
     {
         if (_settingUpdateBox) return;                                   // don't re-save what code just read
-        var settings = ((App)System.Windows.Application.Current).Settings;
+        var settings = ((App)Application.Current).Settings;
         settings.AutoUpdateCheck = AutoUpdateCheck.IsChecked == true;
         settings.Save();
     }
@@ -351,7 +346,7 @@ public partial class MainWindow
     // The button: ask now, whatever today's date says.
     private async void OnCheckUpdates(object sender, RoutedEventArgs e)
     {
-        var settings = ((App)System.Windows.Application.Current).Settings;
+        var settings = ((App)Application.Current).Settings;
         Say(Loc.T("update.checking"), "Muted");
         var decision = await Updates.CheckAsync(settings);
         // The decision is stored before anything is offered, so a required update is remembered
@@ -374,7 +369,7 @@ public partial class MainWindow
     // The once-a-day startup check. Quiet on a failure — it can be retried tomorrow.
     public async void MaybeCheckForUpdates()
     {
-        var settings = ((App)System.Windows.Application.Current).Settings;
+        var settings = ((App)Application.Current).Settings;
         // A standing requirement is warned about on every launch, before and regardless of the
         // once-a-day gate.
         if (settings.RequiredUpdateSequence > Updates.ThisBuild)
