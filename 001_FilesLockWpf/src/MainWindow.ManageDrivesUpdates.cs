@@ -6,7 +6,6 @@ using FilesLock.Core;
 using FilesLock.Licensing;
 using FilesLock.Wpf.Infrastructure;
 
-// UI code-behind 窗口事件
 namespace FilesLock.Wpf;
 
 public partial class MainWindow

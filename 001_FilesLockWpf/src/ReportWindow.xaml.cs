@@ -52,7 +52,7 @@ public partial class ReportWindow : Window
         // Disabled during the request to stop a second send; re-enabled at the end by the same
         // two-character rule as OnTextChanged.
         this.SendButton.IsEnabled = false;
-        this.MessageBox.Visibility = Visibility.Collapsed;
+        this.MessagePanel.Visibility = Visibility.Collapsed;
 
         try {
             // A timeout after 20 seconds surfaces as TaskCanceledException and is reported as
@@ -102,6 +102,6 @@ public partial class ReportWindow : Window
     private void Show(string message)
     {
         this.MessageText.Text = message;
-        this.MessageBox.Visibility = Visibility.Visible;
+        this.MessagePanel.Visibility = Visibility.Visible;
     }
 }
