@@ -247,7 +247,7 @@ public static class FileLocker
 
         // The protectors wrap this key. In a sealed container it is the seal's public half, not
         // the key the body is encrypted under. The metadata and body always use fileKey.
-        var bodyKey = sealedForVault ? sealPublic : fileKey;
+        var protectedKey = sealedForVault ? sealPublic : fileKey;
 
         var codes = backupCodeCount == 0
             ? (IReadOnlyList<string>)Array.Empty<string>()
@@ -281,13 +281,13 @@ public static class FileLocker
 
                 var protectors = new List<ProtectorRecord>
                 {
-                    CreateProtector(ProtectorKind.Password, password, bodyKey, containerId, "Password")
+                    CreateProtector(ProtectorKind.Password, password, protectedKey, containerId, "Password")
                 };
 
                 for (var i = 0; i < codes.Count; i++)
                 {
                     protectors.Add(CreateProtector(
-                        ProtectorKind.RecoveryCode, codes[i], bodyKey, containerId,
+                        ProtectorKind.RecoveryCode, codes[i], protectedKey, containerId,
                         $"Backup code {i + 1}"));
                 }
 
