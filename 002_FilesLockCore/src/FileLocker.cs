@@ -1361,21 +1361,21 @@ public static class FileLocker
     }
 
     private static bool TryUnwrap(
-        ContainerHeader header, ProtectorRecord p, string material, out byte[] fileKey)
+        ContainerHeader header, ProtectorRecord protector, string material, out byte[] fileKey)
     {
         // On failure the out value is an empty array, never a partial key.
         fileKey = [];
         // The stored parameters are used, not the current defaults, so records made under older
         // settings still unwrap.
-        var wrapKey = KeyDerivation.DeriveKey(material, p.Kdf.ToParameters());
+        var wrapKey = KeyDerivation.DeriveKey(material, protector.Kdf.ToParameters());
         try
         {
-            var candidate = new byte[p.Wrapped.Length];
+            var candidate = new byte[protector.Wrapped.Length];
             using var gcm = new AesGcm(wrapKey, tagSizeInBytes: TagSize);
             // The AAD binds the record to its container id, its protector id and its kind. A
             // record copied into another container or given another kind fails here exactly like a
             // wrong secret.
-            gcm.Decrypt(p.Nonce, p.Wrapped, p.Tag, candidate, WrapAad(header.ContainerId, p.Id, p.Kind));
+            gcm.Decrypt(protector.Nonce, protector.Wrapped, protector.Tag, candidate, WrapAad(header.ContainerId, protector.Id, protector.Kind));
             fileKey = candidate;
             return true;
         }
