@@ -457,11 +457,11 @@ public sealed partial class ExplorerMount : IDisposable {
         var list = new List<MountRecord>();
         // Only *.json files are read, so a .tmp left by an interrupted Save is never taken for a
         // record.
-        foreach (string f in Directory.EnumerateFiles(RecordsFolder, "*.json")) {
+        foreach (string file in Directory.EnumerateFiles(RecordsFolder, "*.json")) {
             try {
-                var r = JsonSerializer.Deserialize(File.ReadAllBytes(f), MountJson.Default.MountRecord);
-                if (r is not null) {
-                    list.Add(r);
+                var record = JsonSerializer.Deserialize(File.ReadAllBytes(file), MountJson.Default.MountRecord);
+                if (record is not null) {
+                    list.Add(record);
                 }
             } catch (Exception e) when (e is JsonException or IOException or UnauthorizedAccessException) {
             }
