@@ -496,11 +496,11 @@ public sealed partial class ExplorerMount : IDisposable {
         try {
             // GetProcessById throws ArgumentException when no process has that id, which reads as
             // not shown.
-            using var p = System.Diagnostics.Process.GetProcessById(record.OwnerPid);
-            if (p.HasExited) {
+            using var process = System.Diagnostics.Process.GetProcessById(record.OwnerPid);
+            if (process.HasExited) {
                 return false;
             }
-            long started = StartedTicks(p);
+            long started = StartedTicks(process);
             // A start time that cannot be read counts as a match, so an owner whose start time is
             // hidden is taken as alive.
             return started == 0 || started == record.OwnerStarted;
