@@ -211,14 +211,14 @@ internal sealed class ArchiveExtractStream : Stream
             if (segment is "." or "..")
                 throw new CorruptContainerException($"'{relativePath}' tries to escape the target folder.");
 
-            var s = segment;
+            var clean = segment;
             // On Windows this also turns a segment like "C:" into "C_", so Path.Combine cannot
             // treat it as a rooted path.
             foreach (var bad in Path.GetInvalidFileNameChars())
-                s = s.Replace(bad, '_');
-            if (s.Length == 0) s = "_";
+                clean = clean.Replace(bad, '_');
+            if (clean.Length == 0) clean = "_";
 
-            sanitised.Add(s);
+            sanitised.Add(clean);
         }
 
         // A name made only of separators, such as "///", leaves no segments.
