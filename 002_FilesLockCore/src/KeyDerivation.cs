@@ -45,34 +45,34 @@ public static class KeyDerivation
     /// Keyed by a SHA-256 digest of the secret and every parameter, so the table never holds
     /// the secret itself.
     /// </remarks>
-    static string Slot(string secret, KdfParameters p) =>
+    static string Slot(string secret, KdfParameters parameters) =>
         Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(
-            secret + "\0" + Convert.ToBase64String(p.Salt) + "\0" + p.MemoryKiB + "\0" + p.Iterations + "\0" + p.Lanes)));
+            secret + "\0" + Convert.ToBase64String(parameters.Salt) + "\0" + parameters.MemoryKiB + "\0" + parameters.Iterations + "\0" + parameters.Lanes)));
 
-    public static byte[] DeriveKey(string secret, KdfParameters p)
+    public static byte[] DeriveKey(string secret, KdfParameters parameters)
     {
         if (_remembered is not null)
         {
-            var slot = Slot(secret, p);
+            var slot = Slot(secret, parameters);
             // Both directions clone, so the caller may zero its key and Dispose may zero the
             // table's copy without either touching the other.
             if (_remembered.TryGetValue(slot, out var hit)) return (byte[])hit.Clone();
-            var fresh = DeriveFresh(secret, p);
+            var fresh = DeriveFresh(secret, parameters);
             _remembered[slot] = (byte[])fresh.Clone();
             return fresh;
         }
-        return DeriveFresh(secret, p);
+        return DeriveFresh(secret, parameters);
     }
 
-    static byte[] DeriveFresh(string secret, KdfParameters p)
+    static byte[] DeriveFresh(string secret, KdfParameters parameters)
     {
         Derivations++;
-        if (!string.Equals(p.Algorithm, KdfParameters.Argon2id, StringComparison.Ordinal))
-            throw new NotSupportedException($"Unsupported KDF '{p.Algorithm}'. This build understands Argon2id only.");
+        if (!string.Equals(parameters.Algorithm, KdfParameters.Argon2id, StringComparison.Ordinal))
+            throw new NotSupportedException($"Unsupported KDF '{parameters.Algorithm}'. This build understands Argon2id only.");
         // The header's values are checked before Argon2 claims any memory. The memory ceiling of
         // 2,097,152 KiB is 2 GiB.
-        if (p.Salt.Length < 8) throw new CryptographicException("Salt is too short; the container header is corrupt.");
-        if (p.MemoryKiB < 8 || p.MemoryKiB > 2_097_152 || p.Iterations < 1 || p.Iterations > 64 || p.Lanes < 1 || p.Lanes > 64)
+        if (parameters.Salt.Length < 8) throw new CryptographicException("Salt is too short; the container header is corrupt.");
+        if (parameters.MemoryKiB < 8 || parameters.MemoryKiB > 2_097_152 || parameters.Iterations < 1 || parameters.Iterations > 64 || parameters.Lanes < 1 || parameters.Lanes > 64)
             throw new CryptographicException("The container declares implausible KDF parameters.");
 
         byte[] secretBytes = Encoding.UTF8.GetBytes(secret);
@@ -86,11 +86,11 @@ public static class KeyDerivation
                 Type = Argon2Type.HybridAddressing, // id
                 Version = Argon2Version.Nineteen, // 0x13
                 Password = secretBytes,
-                Salt = p.Salt,
-                MemoryCost = p.MemoryKiB,
-                TimeCost = p.Iterations,
-                Lanes = p.Lanes,
-                Threads = p.Lanes,
+                Salt = parameters.Salt,
+                MemoryCost = parameters.MemoryKiB,
+                TimeCost = parameters.Iterations,
+                Lanes = parameters.Lanes,
+                Threads = parameters.Lanes,
                 HashLength = KeySizeBytes,
                 SecureArrayCall = Allocator
             });
@@ -102,7 +102,7 @@ public static class KeyDerivation
             // This is integer division: the default 65536 KiB reports as 64 MB, and anything under
             // 1024 KiB reports as 0 MB.
             throw new FilesLockException(
-                $"Not enough memory to check the password: this needs about {p.MemoryKiB / 1024} MB free. " +
+                $"Not enough memory to check the password: this needs about {parameters.MemoryKiB / 1024} MB free. " +
                 $"Close some programs and try again.", e);
         }
         finally
