@@ -17,13 +17,13 @@ public sealed record DriveCandidate(
 
     /// <summary>A sentence fit for a list box, never a raw byte count.</summary>
     public string Describe() =>
-        $"{Letter}:  {Label ?? "(no label)"}  —  {Gb(UsedBytes)} used of {Gb(TotalBytes)}, {FileSystem}";
+        $"{Letter}:  {Label ?? "(no label)"}  —  {SizeText(UsedBytes)} used of {SizeText(TotalBytes)}, {FileSystem}";
 
     /// <summary>
     /// Sizes under 1 GiB are shown in MiB, larger ones in GiB, both rounded to whole numbers. For
     /// example, 536,870,912 bytes shows as "512 MB" and 2,147,483,648 bytes as "2 GB".
     /// </summary>
-    internal static string Gb(long bytes) => bytes < 1024 * 1024 * 1024
+    internal static string SizeText(long bytes) => bytes < 1024 * 1024 * 1024
         ? $"{bytes / 1.048576e6:n0} MB"
         : $"{bytes / 1.073741824e9:n0} GB";
 

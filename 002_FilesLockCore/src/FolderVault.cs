@@ -281,12 +281,12 @@ public static partial class FolderVault
         if (string.Equals(format, "FAT32", StringComparison.OrdinalIgnoreCase) && size > uint.MaxValue)
         {
             throw new FilesLockException(
-                $"This drive is FAT32, which cannot hold a single file over 4 GB, and the locked copy would be about {DriveCandidate.Gb(size)}. Convert the drive to NTFS (convert X: /fs:ntfs, nothing is erased) or lock a smaller folder.");
+                $"This drive is FAT32, which cannot hold a single file over 4 GB, and the locked copy would be about {DriveCandidate.SizeText(size)}. Convert the drive to NTFS (convert X: /fs:ntfs, nothing is erased) or lock a smaller folder.");
         }
         if (size > free)
         {
             throw new FilesLockException(
-                $"Not enough free space: the locked copy needs about {DriveCandidate.Gb(size)} on this drive while the originals are still there, and {DriveCandidate.Gb(free)} is free.");
+                $"Not enough free space: the locked copy needs about {DriveCandidate.SizeText(size)} on this drive while the originals are still there, and {DriveCandidate.SizeText(free)} is free.");
         }
     }
 }
