@@ -126,7 +126,7 @@ public static class OpenerUpdate
             // A length mismatch catches a truncated copy; the product name check refuses any other
             // executable.
             if (new FileInfo(staged).Length != new FileInfo(newer).Length
-                || FileVersionInfo.GetVersionInfo(staged).ProductName != "Valrivel Files Lock Unlocker")
+                || FileVersionInfo.GetVersionInfo(staged).ProductName != FolderVault.OpenerProduct)
             {
                 File.Delete(staged);
                 return false;
