@@ -49,7 +49,7 @@ public static class Leftovers
         // The name minus '.partial', plus '.flock', is its container: 'a.partial' belongs beside
         // 'a.flock'.
         if (path.EndsWith(".partial", StringComparison.OrdinalIgnoreCase))
-            return File.Exists(path[..^".partial".Length] + ".flock");
+            return File.Exists(path[..^".partial".Length] + FileLocker.Extension);
 
         // A working copy is a leftover only when no open stands behind it: neither the
         // container's current working copy nor its working folder exists.
@@ -82,6 +82,6 @@ public static class Leftovers
             return null;
         // For example, 'a.flock.flworking' yields 'a.flock'. Names with any other ending yield
         // null.
-        return path[..^".flworking".Length];
+        return path[..^FileSession.MarkerSuffix.Length];
     }
 }
