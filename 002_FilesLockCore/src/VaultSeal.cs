@@ -101,9 +101,9 @@ public static class VaultSeal
 
     static byte[] Aad(byte[] containerId)
     {
-        var tag = "flock-seal"u8.ToArray();
-        var aad = new byte[tag.Length + containerId.Length];
-        tag.CopyTo(aad, 0); containerId.CopyTo(aad, tag.Length);
+        var label = "flock-seal"u8.ToArray();
+        var aad = new byte[label.Length + containerId.Length];
+        label.CopyTo(aad, 0); containerId.CopyTo(aad, label.Length);
         return aad;
     }
 }
