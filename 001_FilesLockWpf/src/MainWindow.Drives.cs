@@ -208,7 +208,7 @@ public partial class MainWindow
             return opened;
         });
         if (index is null) return;
-        if (codesLeft is { } spent) Info(Loc.T("store.codeSpent", spent));
+        if (codesLeft is { } remaining) Info(Loc.T("store.codeSpent", remaining));
         // Explorer is tried first. The browser opens only when it is unavailable or the mount
         // itself failed.
         var want = ExplorerMount.IsAvailable();
