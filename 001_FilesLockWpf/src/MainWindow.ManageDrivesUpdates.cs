@@ -354,7 +354,7 @@ public partial class MainWindow
         switch (decision.Outcome)
         {
             case UpdateOutcome.UpToDate:
-                Info(Loc.T("update.upToDate", Version3()), Loc.T("settings.updates"));
+                Info(Loc.T("update.upToDate", RunningVersion()), Loc.T("settings.updates"));
                 break;
             case UpdateOutcome.Available:
                 await OfferUpdate(decision);
@@ -426,7 +426,7 @@ public partial class MainWindow
         var released = manifest.ReleasedUtc.ToLocalTime();
         var asks = Loc.T(required ? "update.required" : "update.available",
             manifest.Version, released.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
-            Version3());
+            RunningVersion());
         if (!Confirm(asks, Loc.T("settings.updates"))) return;
         var payload = await Run("update.downloading", progress =>
             Updates.DownloadAsync(manifest, progress, CancellationToken.None).GetAwaiter().GetResult());
@@ -444,7 +444,7 @@ public partial class MainWindow
         { Warn(ErrorText.For(ex)); }
     }
 
-    private static string Version3()
+    private static string RunningVersion()
         => Assembly.GetEntryAssembly()?.GetName().Version?.ToString(3) ?? "—";
 
     private async void OnRefreshOpeners(object sender, RoutedEventArgs e)
