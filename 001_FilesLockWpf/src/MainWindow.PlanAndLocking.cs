@@ -301,19 +301,19 @@ public partial class MainWindow
 
         // Starts true whenever removal was asked for, and turns false only when the removal step
         // below returns a result.
-        bool containerKept = shred;
+        bool originalKept = shred;
         // True when codes were issued but their window was not confirmed. The originals are then
         // left in place even if removal was asked for, so nothing is lost while the only spare way
         // in may not have been saved.
-        bool containerKeptUnconfirmed = result.BackupCodes.Count > 0 && !codesSafe;
-        if (shred && !containerKeptUnconfirmed)
+        bool codesUnconfirmed = result.BackupCodes.Count > 0 && !codesSafe;
+        if (shred && !codesUnconfirmed)
         {
             var checking = BusyProgress("lock.stageChecking");
             var removing = BusyProgress("lock.stageRemoving");
             _busyBytes = sources.Sum(SizeOf);
             // The removal step counts as done only when Run gives back a value. A null result
             // leaves the original marked as kept.
-            containerKept = await Run(asVault ? "status.locking" : "lock.stageChecking", progress =>
+            originalKept = await Run(asVault ? "status.locking" : "lock.stageChecking", progress =>
             {
                 if (asVault) { FolderVault.Close(sources[0], OpenerName(false), progress); }
                 else
@@ -346,7 +346,7 @@ public partial class MainWindow
                 {
                     Sessions.Add(OpenSession.For(open, false));
                 }
-                if (containerKeptUnconfirmed)
+                if (codesUnconfirmed)
                 {
                     Info(Loc.T("vault.keptUnconfirmed", itemName), Loc.T("lock.keptUnconfirmedTitle"));
                 }
@@ -359,13 +359,13 @@ public partial class MainWindow
             return;
         }
 
-        if (containerKeptUnconfirmed)
+        if (codesUnconfirmed)
         {
             Info(Loc.T("lock.keptUnconfirmed"), Loc.T("lock.keptUnconfirmedTitle"));
         }
-        Say(Loc.T(containerKept ? "status.lockedOriginalKept" : "status.lockedTo",
+        Say(Loc.T(originalKept ? "status.lockedOriginalKept" : "status.lockedTo",
                   Path.GetFileName(result.ContainerPath)),
-            containerKept ? "WarnInk" : "Success");
+            originalKept ? "WarnInk" : "Success");
         UnlockPath.Text = result.ContainerPath;
         ManagePath.Text = result.ContainerPath;
 
