@@ -4,7 +4,6 @@ using System.Windows;
 using Microsoft.Win32;
 using FilesLock.Core;
 using FilesLock.Wpf.Infrastructure;
-using Path = System.IO.Path;
 
 namespace FilesLock.Wpf;
 

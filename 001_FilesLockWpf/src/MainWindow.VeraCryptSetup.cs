@@ -3,7 +3,6 @@ using System.Net.Http;
 using System.Windows;
 using FilesLock.Core;
 using FilesLock.Wpf.Infrastructure;
-using IOPath = System.IO.Path;
 
 namespace FilesLock.Wpf;
 
@@ -33,7 +32,7 @@ public partial class MainWindow : Window
         // Checked before asking, so the prompt can warn that an existing file will be overwritten.
         var overwrite = File.Exists(path);
         if (!Confirm(
-                Loc.T(overwrite ? "vault.overwriteFile" : "vault.create", IOPath.GetFileName(path), FormatBytes(size.Value)),
+                Loc.T(overwrite ? "vault.overwriteFile" : "vault.create", Path.GetFileName(path), FormatBytes(size.Value)),
                 Loc.T(overwrite ? "vault.overwriteButton" : "vault.createButton"), false))
             return;
 
@@ -46,10 +45,10 @@ public partial class MainWindow : Window
         // a retry.
         VaultPassword.Clear();
         VaultPath.Text = path;
-        Say(Loc.T("vault.created", IOPath.GetFileName(path)), "Success");
+        Say(Loc.T("vault.created", Path.GetFileName(path)), "Success");
 
         if (codes.Count > 0)
-            new BackupCodesWindow(codes, IOPath.GetFileName(path)) { Owner = this }.ShowDialog();
+            new BackupCodesWindow(codes, Path.GetFileName(path)) { Owner = this }.ShowDialog();
     }
 
     /// The VeraCrypt installer: fetched, checked, asked about, and installed visibly.
@@ -87,8 +86,8 @@ public partial class MainWindow : Window
         var who = check.Verdict is InstallerVerdict.Signed
             ? Loc.T("vault.checkSigned", check.Signer ?? "")
             : Loc.T("vault.checkKnown", release.Version);
-        var deal = Loc.T("vault.licenceNotice", "https://veracrypt.io/en/VeraCrypt%20License.html");
-        if (!Confirm(Path.GetFileName(check.Path) + "\n\n" + who + "\n\n" + deal,
+        var licenceNotice = Loc.T("vault.licenceNotice", "https://veracrypt.io/en/VeraCrypt%20License.html");
+        if (!Confirm(Path.GetFileName(check.Path) + "\n\n" + who + "\n\n" + licenceNotice,
                 Loc.T("vault.install"), false))
             return;
 
