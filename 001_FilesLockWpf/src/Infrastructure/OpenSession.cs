@@ -95,7 +95,7 @@ public sealed class OpenSession
 
     /// <summary>Where it is remembered — the marker or vault for a found item, the working copy otherwise.</summary>
     public string Location => _found is null
-        ? ContainerPath + ".flworking"
+        ? ContainerPath + FileSession.MarkerSuffix
         : _found.MarkerPath ?? _found.VaultRoot ?? ContainerPath;
 
     /// <summary>The vault’s own name, where there is one.</summary>
