@@ -60,14 +60,14 @@ public static class VaultOpener
     /// <returns>The names of the vaults locked; one that would not lock is left out.</returns>
     public static IReadOnlyList<string> SealOpenNow(string root)
     {
-        var sealed_ = new List<string>();
+        var sealedNames = new List<string>();
         foreach (var (name, seal) in OpenOn(root).ToList())
         {
-            try { seal(); sealed_.Add(name); }
+            try { seal(); sealedNames.Add(name); }
             catch (Exception ex) when (ex is FilesLockException or IOException or UnauthorizedAccessException)
             { ProblemLog.Note(ex.Message); }
         }
-        return sealed_;
+        return sealedNames;
     }
 
     /// <summary>
@@ -80,7 +80,7 @@ public static class VaultOpener
         var remembered = OpenJournal.Recall();
         // After Recall, which notes the drives it finds missing.
         var back = OpenJournal.TakeReturned();
-        var sealed_ = new List<string>();
+        var sealedNames = new List<string>();
         foreach (var item in remembered.Where(i => i.Kind == OpenItemKind.Vault && i.VaultRoot is not null))
         {
             var root = item.VaultRoot!;
@@ -90,12 +90,12 @@ public static class VaultOpener
                 if (!atStartup && !back.Contains(Path.GetPathRoot(Path.GetFullPath(root))!)) continue;
                 var name = FolderVault.NameFor(root);
                 FolderVault.Close(root, OpenerNameIn(root));
-                sealed_.Add(name);
+                sealedNames.Add(name);
             }
             catch (Exception ex) when (ex is FilesLockException or IOException or UnauthorizedAccessException or ArgumentException)
             { ProblemLog.Note(ex.Message); }
         }
-        return sealed_;
+        return sealedNames;
     }
 
     /// <summary>
