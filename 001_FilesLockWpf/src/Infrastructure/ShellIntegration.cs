@@ -78,10 +78,10 @@ public static class ShellIntegration
         // it.
         try
         {
-            using var k = Registry.CurrentUser.OpenSubKey(
+            using var key = Registry.CurrentUser.OpenSubKey(
                 $@"Software\Classes\*\shell\{VerbId}\command");
 
-            if (k?.GetValue(null) is not string cmd)
+            if (key?.GetValue(null) is not string cmd)
                 return false;
 
             // Must point at this exact executable — a stale entry left by a
@@ -102,10 +102,10 @@ public static class ShellIntegration
     {
         try
         {
-            using var k = Registry.CurrentUser.OpenSubKey(
+            using var key = Registry.CurrentUser.OpenSubKey(
                 $@"Software\Classes\*\shell\{VerbId}\command");
 
-            var cmd = k?.GetValue(null) as string;
+            var cmd = key?.GetValue(null) as string;
             // An empty default value counts as not registered.
             return cmd is not null && cmd.Length > 0;
         }
@@ -141,8 +141,8 @@ public static class ShellIntegration
             progIdKey.SetValue(null, ProgId);
 
         // Only the value's name matters here. It is written with no type and no data.
-        using (var owp = Registry.CurrentUser.CreateSubKey($@"{ClassesRoot}\{Extension}\OpenWithProgids"))
-            owp.SetValue(ProgId, Array.Empty<byte>(), RegistryValueKind.None);
+        using (var openWith = Registry.CurrentUser.CreateSubKey($@"{ClassesRoot}\{Extension}\OpenWithProgids"))
+            openWith.SetValue(ProgId, Array.Empty<byte>(), RegistryValueKind.None);
 
         using (var app = Registry.CurrentUser.CreateSubKey(AppRegistration))
         {
@@ -157,30 +157,30 @@ public static class ShellIntegration
         }
 
         // Capabilities registration, which Settings ▸ Default apps lists.
-        using (var cap = Registry.CurrentUser.CreateSubKey(Capabilities))
+        using (var capabilities = Registry.CurrentUser.CreateSubKey(Capabilities))
         {
-            cap.SetValue("ApplicationName", Outside("shell.appName"));
-            cap.SetValue("ApplicationDescription", Outside("shell.appDescription"));
+            capabilities.SetValue("ApplicationName", Outside("shell.appName"));
+            capabilities.SetValue("ApplicationDescription", Outside("shell.appDescription"));
             // ",0" selects the first icon resource in the executable.
-            cap.SetValue("ApplicationIcon", $"{exe},0");
+            capabilities.SetValue("ApplicationIcon", $"{exe},0");
 
-            using (var fa = cap.CreateSubKey("FileAssociations"))
-                fa.SetValue(Extension, ProgId);
+            using (var associations = capabilities.CreateSubKey("FileAssociations"))
+                associations.SetValue(Extension, ProgId);
         }
 
-        using (var ra = Registry.CurrentUser.CreateSubKey(RegisteredApplications))
-            ra.SetValue(CapabilityName, Capabilities);
+        using (var registered = Registry.CurrentUser.CreateSubKey(RegisteredApplications))
+            registered.SetValue(CapabilityName, Capabilities);
 
         // The container's own type, with its icon and the default open
         // command for a plain double-click.
-        using (var ctype = Registry.CurrentUser.CreateSubKey($@"{ClassesRoot}\{ProgId}"))
+        using (var containerType = Registry.CurrentUser.CreateSubKey($@"{ClassesRoot}\{ProgId}"))
         {
-            ctype.SetValue(null, Outside("shell.containerType"));
+            containerType.SetValue(null, Outside("shell.containerType"));
 
-            using (var icon = ctype.CreateSubKey("DefaultIcon"))
+            using (var icon = containerType.CreateSubKey("DefaultIcon"))
                 icon.SetValue(null, $"\"{FileTypeIcon(exe)}\",0");
 
-            using (var cmd = ctype.CreateSubKey(@"shell\open\command"))
+            using (var cmd = containerType.CreateSubKey(@"shell\open\command"))
                 cmd.SetValue(null, $"\"{exe}\" --unlock \"%1\"");
         }
 
@@ -215,8 +215,8 @@ public static class ShellIntegration
         {
             // Opened writable so the value can be removed. The key is null when it does not exist,
             // and then nothing is done.
-            using var rac = Registry.CurrentUser.OpenSubKey(RegisteredApplications, writable: true);
-            rac?.DeleteValue(CapabilityName, throwOnMissingValue: false);
+            using var registered = Registry.CurrentUser.OpenSubKey(RegisteredApplications, writable: true);
+            registered?.DeleteValue(CapabilityName, throwOnMissingValue: false);
         }
         catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
         {
@@ -275,15 +275,15 @@ public static class ShellIntegration
         {
             try
             {
-                using var uchoice = Registry.CurrentUser.OpenSubKey(FileExts + $@"\{suffix}");
-                if (uchoice is null) continue;
+                using var choice = Registry.CurrentUser.OpenSubKey(FileExts + $@"\{suffix}");
+                if (choice is null) continue;
 
                 // The choice is stored either as a ProgId value or as a
                 // nested ProgId\ProgId; check both shapes.
-                if (uchoice.GetValue("ProgId") is string direct && direct.Length > 0)
+                if (choice.GetValue("ProgId") is string direct && direct.Length > 0)
                     return direct;
 
-                using var nested = uchoice.OpenSubKey("ProgId");
+                using var nested = choice.OpenSubKey("ProgId");
                 if (nested?.GetValue("ProgId") is string mirrored && mirrored.Length > 0)
                     return mirrored;
             }
