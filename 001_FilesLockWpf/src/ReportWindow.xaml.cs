@@ -16,43 +16,43 @@ public partial class ReportWindow : Window
 
     internal ReportWindow(string? startWith)
     {
-        this.InitializeComponent();
-        this.FlowDirection = Loc.Direction;
-        this.Title = Loc.T("report.title");
+        InitializeComponent();
+        FlowDirection = Loc.Direction;
+        Title = Loc.T("report.title");
 
         // Three parts, major.minor.build, e.g. 1.4.2; "?" when there is no entry assembly or
         // version.
-        this._version = Assembly.GetEntryAssembly()?.GetName().Version?.ToString(3) ?? "?";
+        _version = Assembly.GetEntryAssembly()?.GetName().Version?.ToString(3) ?? "?";
         var os = Environment.OSVersion.Version;
         // Windows 11 still reports major version 10, and build 22000 or later tells it apart. For
         // example, 10.0.22631.0 gives "Windows 11 (10.0.22631.0)".
-        this._windows = (os.Major == 10 && os.Build >= 22000 ? "Windows 11" : $"Windows {os.Major}") +
+        _windows = (os.Major == 10 && os.Build >= 22000 ? "Windows 11" : $"Windows {os.Major}") +
                         $" ({os})";
 
         // Read once here, so the preview shows exactly the errors that get sent.
-        this._errors = ProblemLog.Recent();
+        _errors = ProblemLog.Recent();
 
-        this.Email.Text = Licence.Session.License is { Email: { } known } ? known : string.Empty;
-        this.Description.Text = startWith ?? string.Empty;
-        this.Attached.Text = string.Join(Environment.NewLine,
-            [$"Files Lock {this._version} · {this._windows}",
-             ..(this._errors.Count > 0 ? this._errors : [Loc.T("report.noErrors")])]);
+        Email.Text = Licence.Session.License is { Email: { } known } ? known : string.Empty;
+        Description.Text = startWith ?? string.Empty;
+        Attached.Text = string.Join(Environment.NewLine,
+            [$"Files Lock {_version} · {_windows}",
+             ..(_errors.Count > 0 ? _errors : [Loc.T("report.noErrors")])]);
     }
 
     public static void Open(Window owner, string? startWith = null) =>
         new ReportWindow(startWith) { Owner = owner }.ShowDialog();
 
     private void OnTextChanged(object? sender, TextChangedEventArgs e) =>
-        this.SendButton.IsEnabled = this.Description.Text.Trim().Length >= 2;
+        SendButton.IsEnabled = Description.Text.Trim().Length >= 2;
 
-    private void OnCancel(object sender, RoutedEventArgs e) => this.Close();
+    private void OnCancel(object sender, RoutedEventArgs e) => Close();
 
     private async void OnSend(object sender, RoutedEventArgs e)
     {
         // Disabled during the request to stop a second send; re-enabled at the end by the same
         // two-character rule as OnTextChanged.
-        this.SendButton.IsEnabled = false;
-        this.MessagePanel.Visibility = Visibility.Collapsed;
+        SendButton.IsEnabled = false;
+        MessagePanel.Visibility = Visibility.Collapsed;
 
         try {
             // A timeout after 20 seconds surfaces as TaskCanceledException and is reported as
@@ -61,19 +61,19 @@ public partial class ReportWindow : Window
             var response = await http.PostAsJsonAsync(
                 Licence.ServerAddress.TrimEnd('/') + "/v1/support/report",
                 new {
-                    description = this.Description.Text.Trim(),
-                    email = this.Email.Text.Trim(),
-                    appVersion = this._version,
-                    windows = this._windows,
-                    errors = this._errors,
+                    description = Description.Text.Trim(),
+                    email = Email.Text.Trim(),
+                    appVersion = _version,
+                    windows = _windows,
+                    errors = _errors,
                     lang = Loc.IsRightToLeft ? "ar" : "en"
                 });
 
             if (response.IsSuccessStatusCode) {
                 var received = await response.Content.ReadFromJsonAsync<JsonElement>();
                 var id = received.GetProperty("id").GetString() ?? "";
-                DialogWindow.Info(this.Owner, Loc.T(this.Email.Text.Trim().Length > 0 ? "report.sentWithEmail" : "report.sent", id), Loc.T("report.title"));
-                this.Close();
+                DialogWindow.Info(Owner, Loc.T(Email.Text.Trim().Length > 0 ? "report.sentWithEmail" : "report.sent", id), Loc.T("report.title"));
+                Close();
                 return;
             }
 
@@ -82,7 +82,7 @@ public partial class ReportWindow : Window
             Show(Loc.T("report.offline"));
         }
 
-        this.SendButton.IsEnabled = this.Description.Text.Trim().Length >= 2;
+        SendButton.IsEnabled = Description.Text.Trim().Length >= 2;
     }
 
     /// The server's error message in the current language, taken out for display;
@@ -101,7 +101,7 @@ public partial class ReportWindow : Window
 
     private void Show(string message)
     {
-        this.MessageText.Text = message;
-        this.MessagePanel.Visibility = Visibility.Visible;
+        MessageText.Text = message;
+        MessagePanel.Visibility = Visibility.Visible;
     }
 }
