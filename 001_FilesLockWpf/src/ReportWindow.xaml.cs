@@ -77,9 +77,9 @@ public partial class ReportWindow : Window
                 return;
             }
 
-            Show(await ServerSays(response) ?? Loc.T("report.failed"));
+            ShowMessage(await ServerSays(response) ?? Loc.T("report.failed"));
         } catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException or InvalidOperationException or KeyNotFoundException) {
-            Show(Loc.T("report.offline"));
+            ShowMessage(Loc.T("report.offline"));
         }
 
         SendButton.IsEnabled = Description.Text.Trim().Length >= 2;
@@ -99,7 +99,7 @@ public partial class ReportWindow : Window
         }
     }
 
-    private void Show(string message)
+    private void ShowMessage(string message)
     {
         MessageText.Text = message;
         MessagePanel.Visibility = Visibility.Visible;
