@@ -450,11 +450,11 @@ public partial class IntroWindow : Window
         double solidP = Value(.5, 1, filesAt + 1.05, filesAt + 1.3);
 
         double overshootEnd = filesAt + 1.2;
-        double overshootEnd2 = lockAt + 1;
+        double lockOvershootEnd = lockAt + 1;
         // Before overshootEnd the factor is exactly 1. From there it starts at .95 and springs
         // back.
         double firstDip = T < overshootEnd ? 1 : Value(.95, 1, overshootEnd, overshootEnd + .4, Pop);
-        double squeeze = (T < overshootEnd2 ? 1 : Value(.97, 1, overshootEnd2, overshootEnd2 + .35, Pop)) * firstDip;
+        double squeeze = (T < lockOvershootEnd ? 1 : Value(.97, 1, lockOvershootEnd, lockOvershootEnd + .35, Pop)) * firstDip;
         _sqG.Opacity = open > 0 ? 1 : 0;
         // Trades width for height: a squeeze of 0.95 gives 1.05 × 0.95. squeeze multiplies both
         // overshoot dips, so they can stack.
@@ -504,8 +504,8 @@ public partial class IntroWindow : Window
         // lockAt + 1.05, then springs to 16.
         double respring = Value(10 * rise, 16, lockAt + 1.05, lockAt + 1.35, Pop);
         double seat = T < lockAt + .4 ? 1
-                   : T < overshootEnd2 ? Value(1, 1.06, lockAt + .4, lockAt + .6)
-                   :                     Value(1.06, 1, overshootEnd2, overshootEnd2 + .3, Pop);
+                   : T < lockOvershootEnd ? Value(1, 1.06, lockAt + .4, lockAt + .6)
+                   :                        Value(1.06, 1, lockOvershootEnd, lockOvershootEnd + .3, Pop);
         _sealG.Opacity = T > lockAt ? 1 : 0;
         _sealLift.ScaleX = _sealLift.ScaleY = seat;
         double inner = 12 * ready;
@@ -535,7 +535,7 @@ public partial class IntroWindow : Window
         // ---- the two soft rings ----------------------------------------------
         for (int i = 0; i < 2; i++)
         {
-            double at = overshootEnd2 + i * .14;
+            double at = lockOvershootEnd + i * .14;
             double r = Value(18, 150, at, at + .75);
             _ringGeometry[i].RadiusX = _ringGeometry[i].RadiusY = r;
             // Without this test, Value would already return .8 before the ring starts.
