@@ -144,16 +144,16 @@ public partial class IntroWindow : Window
     // Maps wall-clock seconds onto authored scene units, scene by scene.
     private static double ToAuthored(double t)
     {
-        double w = 0, a = 0;
+        double wall = 0, units = 0;
         for (int i = 0; i < Scenes.Length; i++)
         {
             var s = Scenes[i];
             // The last scene catches any later time, so past the end this returns the authored
             // total, and times below zero clamp to 0. Example: 1.0 s lies 0.6 s into Folder,
             // giving 1.0 + 0.75 × 1.6 = 2.2. Each scene's Seconds must be above zero.
-            if (t <= w + s.Seconds || i == Scenes.Length - 1)
-                return a + Math.Clamp((t - w) / s.Seconds, 0, 1) * s.Units;
-            w += s.Seconds; a += s.Units;
+            if (t <= wall + s.Seconds || i == Scenes.Length - 1)
+                return units + Math.Clamp((t - wall) / s.Seconds, 0, 1) * s.Units;
+            wall += s.Seconds; units += s.Units;
         }
         return AuthoredTotal;
     }
@@ -237,8 +237,8 @@ public partial class IntroWindow : Window
 
         var work = SystemParameters.WorkArea;
         // 62% of the work-area width, kept between 960 and 1600, at 16:9.
-        double w = Math.Clamp(work.Width * 0.62, 960, 1600);
-        Width = w; Height = Math.Round(w * 9 / 16);
+        double width = Math.Clamp(work.Width * 0.62, 960, 1600);
+        Width = width; Height = Math.Round(width * 9 / 16);
         Background = new SolidColorBrush(_palette.Background);
         _scene.RenderTransform = _camera;
         Stage.Children.Add(_scene);
@@ -352,15 +352,15 @@ public partial class IntroWindow : Window
         for (int i = 0; i < LatinText.Length; i++)
         {
             _latinWidth[i] = Measure(LatinText[i].ToString(), latinFamily, FontWeights.Medium, 30, FlowDirection.LeftToRight);
-            var tb = new TextBlock
+            var letter = new TextBlock
             {
                 Text = LatinText[i].ToString(),
                 FontFamily = latinFamily, FontWeight = FontWeights.Medium, FontSize = 30,
                 Foreground = i < LatinAccentFrom ? textInk : accent
             };
-            Canvas.SetTop(tb, 584 - Baseline(latinFamily, 30));
-            _enG.Children.Add(tb);
-            _latin[i] = tb;
+            Canvas.SetTop(letter, 584 - Baseline(latinFamily, 30));
+            _enG.Children.Add(letter);
+            _latin[i] = letter;
         }
 
         // The window shows the opening frame before Loaded starts the clock.
