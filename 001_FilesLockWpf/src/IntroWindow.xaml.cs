@@ -56,7 +56,7 @@ public partial class IntroWindow : Window
     private readonly RotateTransform _keyTurn;
 
     // Container parent chain: squash/stretch outside, overshoot deform inside.
-    private readonly Canvas _sqG;
+    private readonly Canvas _squashG;
     private readonly ScaleTransform _squash;
     private readonly Canvas _popG;
     private readonly ScaleTransform _pop;
@@ -201,7 +201,7 @@ public partial class IntroWindow : Window
         _keySlot = new RectangleGeometry(new Rect(179, 188, 10, 0), 5, 5);
         // Centre of the seal octagon, shared by the tile window, the keyhole and the rings.
         _keyTurn = new RotateTransform(0, 184, 188);
-        _sqG = new Canvas();
+        _squashG = new Canvas();
         // Pivot at the folder's bottom centre (128, 220), so squash and growth keep the base in
         // place.
         _squash = new ScaleTransform(1, 1, 128, 220);
@@ -276,10 +276,10 @@ public partial class IntroWindow : Window
             new RectangleGeometry(new Rect(-300, -400, 900, 1000)), keyWindow);
         _iconG.Children.Add(_masked);
 
-        _sqG.RenderTransform = _squash;
-        _masked.Children.Add(_sqG);
+        _squashG.RenderTransform = _squash;
+        _masked.Children.Add(_squashG);
         _popG.RenderTransform = _pop;
-        _sqG.Children.Add(_popG);
+        _squashG.Children.Add(_popG);
         _tabG.RenderTransform = _tab;
         _popG.Children.Add(_tabG);
         _back.Data = Geometry.Parse(FolderPath); _back.Fill = accent;
@@ -455,7 +455,7 @@ public partial class IntroWindow : Window
         // back.
         double firstDip = T < overshootEnd ? 1 : Value(.95, 1, overshootEnd, overshootEnd + .4, Pop);
         double squeeze = (T < lockOvershootEnd ? 1 : Value(.97, 1, lockOvershootEnd, lockOvershootEnd + .35, Pop)) * firstDip;
-        _sqG.Opacity = open > 0 ? 1 : 0;
+        _squashG.Opacity = open > 0 ? 1 : 0;
         // Trades width for height: a squeeze of 0.95 gives 1.05 × 0.95. squeeze multiplies both
         // overshoot dips, so they can stack.
         _squash.ScaleX = 2 - squeeze;
