@@ -56,7 +56,7 @@ public partial class IntroWindow : Window
     private readonly RotateTransform _keyTurn;
 
     // Container parent chain: squash/stretch outside, overshoot deform inside.
-    private readonly Canvas _sqG;
+    private readonly Canvas _squashG;
     private readonly ScaleTransform _squash;
     private readonly Canvas _popG;
     private readonly ScaleTransform _pop;
@@ -144,16 +144,16 @@ public partial class IntroWindow : Window
     // Maps wall-clock seconds onto authored scene units, scene by scene.
     private static double ToAuthored(double t)
     {
-        double w = 0, a = 0;
+        double wall = 0, units = 0;
         for (int i = 0; i < Scenes.Length; i++)
         {
             var s = Scenes[i];
             // The last scene catches any later time, so past the end this returns the authored
             // total, and times below zero clamp to 0. Example: 1.0 s lies 0.6 s into Folder,
             // giving 1.0 + 0.75 × 1.6 = 2.2. Each scene's Seconds must be above zero.
-            if (t <= w + s.Seconds || i == Scenes.Length - 1)
-                return a + Math.Clamp((t - w) / s.Seconds, 0, 1) * s.Units;
-            w += s.Seconds; a += s.Units;
+            if (t <= wall + s.Seconds || i == Scenes.Length - 1)
+                return units + Math.Clamp((t - wall) / s.Seconds, 0, 1) * s.Units;
+            wall += s.Seconds; units += s.Units;
         }
         return AuthoredTotal;
     }
@@ -201,7 +201,7 @@ public partial class IntroWindow : Window
         _keySlot = new RectangleGeometry(new Rect(179, 188, 10, 0), 5, 5);
         // Centre of the seal octagon, shared by the tile window, the keyhole and the rings.
         _keyTurn = new RotateTransform(0, 184, 188);
-        _sqG = new Canvas();
+        _squashG = new Canvas();
         // Pivot at the folder's bottom centre (128, 220), so squash and growth keep the base in
         // place.
         _squash = new ScaleTransform(1, 1, 128, 220);
@@ -237,8 +237,8 @@ public partial class IntroWindow : Window
 
         var work = SystemParameters.WorkArea;
         // 62% of the work-area width, kept between 960 and 1600, at 16:9.
-        double w = Math.Clamp(work.Width * 0.62, 960, 1600);
-        Width = w; Height = Math.Round(w * 9 / 16);
+        double width = Math.Clamp(work.Width * 0.62, 960, 1600);
+        Width = width; Height = Math.Round(width * 9 / 16);
         Background = new SolidColorBrush(_palette.Background);
         _scene.RenderTransform = _camera;
         Stage.Children.Add(_scene);
@@ -276,10 +276,10 @@ public partial class IntroWindow : Window
             new RectangleGeometry(new Rect(-300, -400, 900, 1000)), keyWindow);
         _iconG.Children.Add(_masked);
 
-        _sqG.RenderTransform = _squash;
-        _masked.Children.Add(_sqG);
+        _squashG.RenderTransform = _squash;
+        _masked.Children.Add(_squashG);
         _popG.RenderTransform = _pop;
-        _sqG.Children.Add(_popG);
+        _squashG.Children.Add(_popG);
         _tabG.RenderTransform = _tab;
         _popG.Children.Add(_tabG);
         _back.Data = Geometry.Parse(FolderPath); _back.Fill = accent;
@@ -352,15 +352,15 @@ public partial class IntroWindow : Window
         for (int i = 0; i < LatinText.Length; i++)
         {
             _latinWidth[i] = Measure(LatinText[i].ToString(), latinFamily, FontWeights.Medium, 30, FlowDirection.LeftToRight);
-            var tb = new TextBlock
+            var letter = new TextBlock
             {
                 Text = LatinText[i].ToString(),
                 FontFamily = latinFamily, FontWeight = FontWeights.Medium, FontSize = 30,
                 Foreground = i < LatinAccentFrom ? textInk : accent
             };
-            Canvas.SetTop(tb, 584 - Baseline(latinFamily, 30));
-            _enG.Children.Add(tb);
-            _latin[i] = tb;
+            Canvas.SetTop(letter, 584 - Baseline(latinFamily, 30));
+            _enG.Children.Add(letter);
+            _latin[i] = letter;
         }
 
         // The window shows the opening frame before Loaded starts the clock.
@@ -450,12 +450,12 @@ public partial class IntroWindow : Window
         double solidP = Value(.5, 1, filesAt + 1.05, filesAt + 1.3);
 
         double overshootEnd = filesAt + 1.2;
-        double overshootEnd2 = lockAt + 1;
+        double lockOvershootEnd = lockAt + 1;
         // Before overshootEnd the factor is exactly 1. From there it starts at .95 and springs
         // back.
         double firstDip = T < overshootEnd ? 1 : Value(.95, 1, overshootEnd, overshootEnd + .4, Pop);
-        double squeeze = (T < overshootEnd2 ? 1 : Value(.97, 1, overshootEnd2, overshootEnd2 + .35, Pop)) * firstDip;
-        _sqG.Opacity = open > 0 ? 1 : 0;
+        double squeeze = (T < lockOvershootEnd ? 1 : Value(.97, 1, lockOvershootEnd, lockOvershootEnd + .35, Pop)) * firstDip;
+        _squashG.Opacity = open > 0 ? 1 : 0;
         // Trades width for height: a squeeze of 0.95 gives 1.05 × 0.95. squeeze multiplies both
         // overshoot dips, so they can stack.
         _squash.ScaleX = 2 - squeeze;
@@ -504,8 +504,8 @@ public partial class IntroWindow : Window
         // lockAt + 1.05, then springs to 16.
         double respring = Value(10 * rise, 16, lockAt + 1.05, lockAt + 1.35, Pop);
         double seat = T < lockAt + .4 ? 1
-                   : T < overshootEnd2 ? Value(1, 1.06, lockAt + .4, lockAt + .6)
-                   :                     Value(1.06, 1, overshootEnd2, overshootEnd2 + .3, Pop);
+                   : T < lockOvershootEnd ? Value(1, 1.06, lockAt + .4, lockAt + .6)
+                   :                        Value(1.06, 1, lockOvershootEnd, lockOvershootEnd + .3, Pop);
         _sealG.Opacity = T > lockAt ? 1 : 0;
         _sealLift.ScaleX = _sealLift.ScaleY = seat;
         double inner = 12 * ready;
@@ -535,7 +535,7 @@ public partial class IntroWindow : Window
         // ---- the two soft rings ----------------------------------------------
         for (int i = 0; i < 2; i++)
         {
-            double at = overshootEnd2 + i * .14;
+            double at = lockOvershootEnd + i * .14;
             double r = Value(18, 150, at, at + .75);
             _ringGeometry[i].RadiusX = _ringGeometry[i].RadiusY = r;
             // Without this test, Value would already return .8 before the ring starts.
